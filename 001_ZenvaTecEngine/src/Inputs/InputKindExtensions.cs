@@ -1,7 +1,7 @@
 namespace ZenvaTec.Engine.Inputs;
 
 /// <summary>
-/// Only Desk and Aux count. Every other kind is not built-in.
+/// Only Automation and Aux count. Every other kind is not built-in.
 /// </summary>
 public static class InputKindExtensions
 {
@@ -9,5 +9,5 @@ public static class InputKindExtensions
     /// Whether an input is one of the built-in ones.
     /// </summary>
     public static bool IsBuiltIn(this InputKind kind) =>
-        kind is InputKind.Desk or InputKind.Aux;
+        kind is InputKind.Automation or InputKind.Aux;
 }

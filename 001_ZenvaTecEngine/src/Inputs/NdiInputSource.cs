@@ -128,8 +128,8 @@ public sealed class NdiInputSource : InputSource
             // of silence, and the loop then connects again.
             while (!_stopping)
             {
-                var (url, name) = Target();
-                var receiver = NdiRuntime.CreateReceiver(url, name,
+                var (name, url) = Target();
+                var receiver = NdiRuntime.CreateReceiver(name, url,
                     lowBandwidth: Definition.Quality == "proxy",
                     recvName: "ZenvaTec (" + Name + ")");
                 if (receiver == IntPtr.Zero)
@@ -173,7 +173,7 @@ public sealed class NdiInputSource : InputSource
     /// no aparezca en unos segundos, igual se intenta por nombre (puede
     /// estar caído — reintenta solo cuando aparezca).
     /// </summary>
-    private (string? Url, string? Name) Target()
+    private (string? Name, string? Url) Target()
     {
         var source = SourceName;
         // An address skips the finder entirely.
@@ -350,7 +350,7 @@ public sealed class NdiInputSource : InputSource
         {
             frame = Back(nv12: true, w, h);
             UyvyToNv12.Convert(src, stride, w, h, interlaced: interlaced,
-                (byte*)frame.Data, (byte*)frame.Data + frame.Pitch * frame.Lines, frame.Pitch, clearUnusedRows: true);
+                (byte*)frame.Data, (byte*)frame.Data + frame.Pitch * frame.Lines, frame.Pitch);
             frame.Alpha = false;
         }
         else if (code == FourCcBgra || code == FourCcBgrx)

@@ -79,7 +79,7 @@ public sealed class VirtualSetSource : InputSource
     {
         // Fixed images and UV maps are sized to the format, so a running set reloads with the new
         // size.
-        if (State is InputState.Live or InputState.Frozen)
+        if (State is InputState.Live)
             Start();
     }
 

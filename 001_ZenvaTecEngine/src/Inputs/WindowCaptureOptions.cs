@@ -11,7 +11,7 @@ public sealed record WindowCaptureOptions
     /// <summary>
     /// Decides which search Attach runs. Monitor looks up a screen. Every other value is treated as
     /// a window search, and only that path starts the window's own process sound when Audio is
-    /// None.
+    /// Application.
     /// </summary>
     public CaptureTarget Target { get; init; }
 

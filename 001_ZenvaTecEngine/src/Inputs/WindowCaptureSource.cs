@@ -281,7 +281,7 @@ public sealed partial class WindowCaptureSource : InputSource
             Handle = Found.Handle;
             Held = $"ventana «{Found.Title}» ({Found.ProcessName})";
             // El sonido del proceso de la ventana elegida sale con esa ventana (si no se eligió otro sonido aparte).
-            if (_options.Audio == CaptureAudio.None && Found.ProcessId != _audioPid)
+            if (_options.Audio == CaptureAudio.Application && Found.ProcessId != _audioPid)
                 StartAudio(Found.ProcessId, include: true);
         }
         _backend = OpenBackend(Handle, Monitor);
@@ -349,7 +349,7 @@ public sealed partial class WindowCaptureSource : InputSource
         }
 
         // El sonido que se abrió con la ventana (sin otro elegido aparte) se para cuando ésta desaparece.
-        if (_options.Audio == CaptureAudio.None && _options.Target == CaptureTarget.Window && _audio is not null)
+        if (_options.Audio == CaptureAudio.Application && _options.Target == CaptureTarget.Window && _audio is not null)
         {
             _audio.Dispose();
             _audio = null;
@@ -524,7 +524,7 @@ public sealed partial class WindowCaptureSource : InputSource
         }
 
         // Se copia aquí, fuera del hilo del vídeo: el mapeo espera a que la GPU termine.
-        var Mapped = _context.Map(_staging, 0, MapMode.Read, MapFlags.None);
+        var Mapped = _context.Map(_staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
         try
         {
             // Two buffers take turns. _cpuFrame is only swapped under _sync, where readers use it,

@@ -87,12 +87,12 @@ public sealed class NdiOutput : IDisposable
 
     private void Run()
     {
-        // The state follows the text: a problem starting with "Falta" becomes RuntimeMissing, any
-        // other text (a layout mismatch, for example) becomes Unavailable.
+        // The state follows the text: a problem starting with "Falta" becomes NoRuntime, any
+        // other text (a layout mismatch, for example) becomes Failed.
         if (!NdiRuntime.Acquire())
         {
             Problem = NdiRuntime.Problem ?? "Falta NDI Runtime";
-            SetState(Problem.StartsWith("Falta") ? NdiState.RuntimeMissing : NdiState.Unavailable);
+            SetState(Problem.StartsWith("Falta") ? NdiState.NoRuntime : NdiState.Failed);
             return;
         }
 

@@ -65,8 +65,8 @@ internal static partial class NdiRuntime
         var layout = LayoutProblem();
         if (layout is not null)
         {
-            // This text does not start with "Falta", so NdiOutput reports Unavailable, not
-            // RuntimeMissing.
+            // This text does not start with "Falta", so NdiOutput reports Failed, not
+            // NoRuntime.
             Problem = layout;
             EngineLog.Error("NDI: " + layout + "; NDI queda apagado (entrada y salida)", null);
             return;

@@ -241,7 +241,7 @@ public sealed unsafe partial class Nv12Converter {
             // The two narrowings turn each result of 0..255 into a byte with no loss. The first 8
             // bytes are r0..r7 in order, and only those 64 bits are stored.
             var pack = Vector256.Narrow(Vector256.Narrow(r, r), Vector256.Narrow(r, r));
-            *(long*)(target + i) = Vector256.AsUInt64(pack).GetElement(0);
+            *(ulong*)(target + i) = Vector256.AsUInt64(pack).GetElement(0);
         }
         return i;
     }
@@ -255,8 +255,8 @@ public sealed unsafe partial class Nv12Converter {
             var v = (dw >> 8) & xFF;
             var pu = Vector256.Narrow(Vector256.Narrow(u, u), Vector256.Narrow(u, u));
             var pv = Vector256.Narrow(Vector256.Narrow(v, v), Vector256.Narrow(v, v));
-            *(long*)(uRow + i) = Vector256.AsUInt64(pu).GetElement(0);
-            *(long*)(vRow + i) = Vector256.AsUInt64(pv).GetElement(0);
+            *(ulong*)(uRow + i) = Vector256.AsUInt64(pu).GetElement(0);
+            *(ulong*)(vRow + i) = Vector256.AsUInt64(pv).GetElement(0);
         }
         return i;
     }

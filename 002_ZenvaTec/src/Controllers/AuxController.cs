@@ -236,7 +236,7 @@ public sealed class AuxController : Controller
         // Choosing Cue with no cue device configured changes nothing.
         if (target == AuxTarget.Cue && !CueController.For(Owner).EnsureAvailable()) return;
         aux.Player.SetTarget(target, deviceId, deviceName);
-        Vm.Aux.Save(persist: true);
+        Vm.Aux.Save(force: true);
     }
 
     // ---- ciclo de vida ----

@@ -83,7 +83,7 @@ public sealed class StreamingController : Controller
                 "Editar perfil")) return;
         // The profile is stopped before its fields are overwritten, so the running encoding is
         // stopped with its old settings. It starts again below only after Save.
-        if (wasRunning && needsRestart) Hub.Stop(profile, moveToIdle: false);
+        if (wasRunning && needsRestart) Hub.Stop(profile, operatorStopped: false);
         // Every field copied into the draft must also be copied back here. Otherwise a dialog
         // change to it is dropped.
         profile.Name = draft.Name;

@@ -316,7 +316,7 @@ public sealed class TemplatesController : Controller
         var text = summary + (hayDetalle ? " (ver detalle)." : ".");
         // At most 8 failures are listed. For example, 11 failures give 8 lines plus "… y 3 más".
         if (report.Failed.Count > 0)
-            text += "\n\n" + string.Join("\n", report.Failed.Take(8).Select(f => $"• {f.Source}: {f.Reason}"))
+            text += "\n\n" + string.Join("\n", report.Failed.Take(8).Select(f => $"• {f.File}: {f.Problem}"))
                  + (report.Failed.Count > 8 ? $"\n• … y {report.Failed.Count - 8} más" : "");
         if (report.Warnings.Count > 0)
             text += $"\n\n{report.Warnings.Count} aviso(s): fuentes que no están instaladas o imágenes que faltan (salen igual).";

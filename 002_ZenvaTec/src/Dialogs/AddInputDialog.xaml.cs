@@ -96,7 +96,7 @@ public partial class AddInputDialog : Window
             case InputKind.WindowCapture:
                 CapturePanel.Load(existing);
                 break;
-            case InputKind.AudioCapture:
+            case InputKind.Microphone:
                 // If the saved device id is not among the current devices, the selection stays on
                 // the first device, or none.
                 CmbMic.SelectedItem = CmbMic.Items.OfType<MicChoice>()
@@ -162,7 +162,7 @@ public partial class AddInputDialog : Window
         ChkFileAlpha.Visibility = ChkLoop.Visibility;
         CameraPanel.Visibility = k == InputKind.Camera ? Visibility.Visible : Visibility.Collapsed;
         StreamPanel.Visibility = k == InputKind.Stream ? Visibility.Visible : Visibility.Collapsed;
-        MicPanel.Visibility = k == InputKind.AudioCapture ? Visibility.Visible : Visibility.Collapsed;
+        MicPanel.Visibility = k == InputKind.Microphone ? Visibility.Visible : Visibility.Collapsed;
         ColorPanel.Visibility = k == InputKind.Color ? Visibility.Visible : Visibility.Collapsed;
         YouTubePanel.Visibility = k == InputKind.YouTube ? Visibility.Visible : Visibility.Collapsed;
         SetPanel.Visibility = k == InputKind.VirtualSet ? Visibility.Visible : Visibility.Collapsed;
@@ -173,7 +173,7 @@ public partial class AddInputDialog : Window
         if (k == InputKind.Ndi) NdiPanel.Open(); else NdiPanel.Close();
         CapturePanel.Visibility = k == InputKind.WindowCapture ? Visibility.Visible : Visibility.Collapsed;
         if (k == InputKind.WindowCapture) CapturePanel.Open();
-        ChkAfv.Visibility = k is InputKind.Image or InputKind.Color or InputKind.AudioCapture
+        ChkAfv.Visibility = k is InputKind.Image or InputKind.Color or InputKind.Microphone
             or InputKind.VirtualSet ? Visibility.Collapsed : Visibility.Visible;
         (TxtTitle.Text, TxtHelp.Text) = k switch
         {
@@ -186,7 +186,7 @@ public partial class AddInputDialog : Window
                 "Webcams, tarjetas de captura HDMI/SDI y cámaras virtuales (OBS, NDI Virtual Input)."),
             InputKind.Stream => ("Señal de red",
                 "Un enlace SRT desde exteriores, un RTMP, UDP o HLS. Si se corta, se reconecta sola."),
-            InputKind.AudioCapture => ("Micrófono o línea",
+            InputKind.Microphone => ("Micrófono o línea",
                 "El micrófono del locutor, o la salida de una consola conectada a la placa de sonido. " +
                 "Se abre y se cierra desde la mesa de audio (M = cerrado)."),
             InputKind.Image => ("Imagen",
@@ -240,7 +240,7 @@ public partial class AddInputDialog : Window
             InputKind.Video or InputKind.Image => Path.GetFileNameWithoutExtension(TxtFile.Text.Trim()),
             InputKind.Camera => string.IsNullOrEmpty(CameraPanel.Device) ? "Cámara" : CameraPanel.Device!,
             InputKind.Stream => StreamName(TxtUrl.Text.Trim()),
-            InputKind.AudioCapture => (CmbMic.SelectedItem as MicChoice)?.Name ?? "Micrófono",
+            InputKind.Microphone => (CmbMic.SelectedItem as MicChoice)?.Name ?? "Micrófono",
             InputKind.Color => "Color " + TxtColor.Text.Trim().ToUpperInvariant(),
             InputKind.YouTube => _youTubeTitle ?? "YouTube",
             InputKind.VirtualSet => SetPanel.Selected?.Name ?? "Set virtual",
@@ -332,7 +332,7 @@ public partial class AddInputDialog : Window
                 if (!definition.Source.Contains("://"))
                     problem = "Escribe una dirección completa (srt://, rtmp://, udp://, https://…).";
                 break;
-            case InputKind.AudioCapture:
+            case InputKind.Microphone:
                 definition.Source = (CmbMic.SelectedItem as MicChoice)?.Id ?? "";
                 // Audio captures never follow video, whatever state the hidden checkbox holds.
                 definition.AudioFollowsVideo = false;

@@ -46,7 +46,7 @@ public partial class EventEditorDialog : Window
     private EventEditorDialog(ScheduledEvent ev, bool isNew)
     {
         InitializeComponent();
-        DialogHelper.AutoSize(this, widthFactor: 0.35, heightFactor: 0.65,
+        DialogHelper.AutoSize(this, widthFraction: 0.35, heightFraction: 0.65,
             minWidth: 460, minHeight: 420, maxWidth: 760, maxHeight: 760);
         _editing = ev;
         _isNew = isNew;

@@ -153,7 +153,7 @@ public partial class InputLayoutDialog : Window
             var input = _switcher.AddLayerInput(model);
             // New media layers start behind the input, filling with Cover. An existing input
             // starts as the same box as the "Arriba derecha" preset.
-            layer = new InputLayer { Input = input.Id, Behind = true, Layout = new InputLayout { Fit = LayoutFit.Cover } };
+            layer = new InputLayer { Input = input.Id, Behind = true, Layout = new InputLayout { Fit = LayoutFit.Fill } };
         }
 
         var tokens = _definition.Layers.ToList();
@@ -399,7 +399,7 @@ public partial class InputLayoutDialog : Window
     {
         // Un set no se coloca con estas cifras: se apagan y sólo se le pueden
         // poner capas encima.
-        var isSet = SelectedLayer < 0 && _definition.Kind == InputKind.Composition;
+        var isSet = SelectedLayer < 0 && _definition.Kind == InputKind.VirtualSet;
         foreach (var box in new[] { TxtX, TxtY, TxtW, TxtH, TxtCropL, TxtCropT, TxtCropR, TxtCropB })
             box.IsEnabled = !isSet;
         PresetButtons.IsEnabled = !isSet;
@@ -427,7 +427,7 @@ public partial class InputLayoutDialog : Window
         TxtCropB.Text = Percent(l.CropBottom);
         CboFit.SelectedIndex = l.Fit switch
         {
-            LayoutFit.Cover => 1,
+            LayoutFit.Fill => 1,
             LayoutFit.Stretch => 2,
             _ => 0
         };

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Input;
 using ZenvaTec.Helpers;
+using ZenvaTec.Services;
 
 namespace ZenvaTec.Dialogs;
 

@@ -131,7 +131,7 @@ public partial class LogoEditorDialog : Window, IGraphicEditor
         bool centered = _work.Position == "Center";
         LblOffsetX.Text = centered ? "Corrido a lo ancho (px)" : "Al borde, lados (px)";
         LblOffsetY.Text = centered ? "Corrido a lo alto (px)" : "Arriba o abajo (px)";
-        LblAnchor.Text = Helpers.PositionNames.Of(_work.Position) + ".";
+        LblAnchor.Text = Services.PositionNames.Of(_work.Position) + ".";
         TxtOffsetX.Text = _work.OffsetX.ToString();
         TxtOffsetY.Text = _work.OffsetY.ToString();
         TxtWidth.Text = _work.Width.ToString();

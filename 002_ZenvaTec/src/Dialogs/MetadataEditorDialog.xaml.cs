@@ -31,7 +31,7 @@ public partial class MetadataEditorDialog : Window
     private void Save_Click(object sender, RoutedEventArgs e)
     {
         // Checked first so a missing file gets a warning instead of an exception from TagLib.
-        if (!File.Exists(_item.FilePath))
+        if (!System.IO.File.Exists(_item.FilePath))
         {
             ThemedMessageBox.Show("El archivo no existe o no se puede acceder.", "Error",
                 MessageBoxButton.OK, MessageBoxImage.Warning);

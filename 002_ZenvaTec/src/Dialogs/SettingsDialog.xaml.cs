@@ -23,7 +23,7 @@ public partial class SettingsDialog : Window
         Action<NowPlayingCaptionSettings>? testNowPlaying = null)
     {
         InitializeComponent();
-        DialogHelper.AutoSize(this, 0.60, 0.75, min: 720, minH: 480, max: 900, maxH: 620);
+        DialogHelper.AutoSize(this, 0.60, 0.75, minWidth: 720, minHeight: 480, maxWidth: 900, maxHeight: 620);
         _settings = settings;
         _audioDevices = audioDevices;
         if (testNowPlaying != null)
@@ -255,7 +255,7 @@ public partial class SettingsDialog : Window
             _settings.SilenceSeconds = Math.Clamp(silence, 0, 600);
         if (int.TryParse(TxtDuckDb.Text, out int duck))
             _settings.DuckDb = Math.Clamp(duck, 0, 40);
-        _settings.SilenceAction = EditorFields.Value<string>(CboSilenceAction, "Next");
+        _settings.SilenceAction = EditorFields.Value(CboSilenceAction, "Next");
         _settings.Crossfade.Music = musicProfile;
         _settings.Crossfade.Spot = spotProfile;
 

@@ -135,14 +135,14 @@ public partial class StreamProfileDialog : Window
         CboSource.Items.Add(new ComboBoxItem { Content = _profile.IsRadio ? "Program" : "Program (con gráficos)", Tag = null });
         if (_profile.IsRadio)
         {
-            foreach (var input in list.Where(i => i.Kind == InputKind.Auxiliary))
+            foreach (var input in list.Where(i => i.Kind == InputKind.Aux))
                 CboSource.Items.Add(new ComboBoxItem { Content = input.Name, Tag = new AuxChoice(input.Id, input.Name) });
             // Keeps a deleted AUX listed, so opening and saving does not quietly switch the
             // profile to the Program.
             if (_profile.SourceAuxId is { } auxId && list.All(i => i.Id != auxId))
                 CboSource.Items.Add(new ComboBoxItem { Content = _profile.SourceAuxName + " (no existe)", Tag = new AuxChoice(auxId, _profile.SourceAuxName) });
         }
-        foreach (var input in list.Where(i => i.Kind is InputKind.Capture or InputKind.Color or InputKind.Network))
+        foreach (var input in list.Where(i => i.Kind is InputKind.WindowCapture or InputKind.Color or InputKind.Stream))
             CboSource.Items.Add(new ComboBoxItem { Content = "Passthrough: " + input.Name, Tag = input });
 
         // Pick what the profile already has; keep it listed, marked as

@@ -12,7 +12,7 @@ public static class VisualTree
     /// Returns current itself when it already is a T. Returns null for a null start, or when the
     /// top is reached with no match.
     /// </summary>
-    public static T? FindAncestor<T>(DependencyObject? current) where T : DependencyObject
+    public static T? FindAncestor<T>(this DependencyObject? current) where T : DependencyObject
     {
         while (current is not null)
         {

@@ -22,7 +22,7 @@ public sealed class HardwareInfo
     private static extern bool GlobalMemoryStatusEx(ref MemoryStatus status);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern bool EnumDisplayDevices(string device, uint index, ref DisplayDevice info, uint flags);
+    internal static extern bool EnumDisplayDevices(string? device, uint index, ref DisplayDevice info, uint flags);
 
     [StructLayout(LayoutKind.Sequential)]
     private struct MemoryStatus
@@ -39,7 +39,7 @@ public sealed class HardwareInfo
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct DisplayDevice
+    internal struct DisplayDevice
     {
         public int Size;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]

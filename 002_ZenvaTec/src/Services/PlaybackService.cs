@@ -58,7 +58,7 @@ namespace ZenvaTec.Services
                 {
                     Id = AutomationInputId,
                     Name = "PLAYLIST",
-                    Kind = InputKind.AudioVideo,
+                    Kind = InputKind.Automation,
                     AudioFollowsVideo = true
                 }, engine.Format);
             engine.AttachInput(Automation);

@@ -17,6 +17,16 @@ public static class VideoEncoders
     };
 
     /// <summary>
+    /// El encoder que se usa de verdad: el elegido si esta PC lo tiene (x264 siempre); con
+    /// "auto", la primera placa que funciona (NVIDIA, Intel, AMD) y si no hay, el procesador.
+    /// </summary>
+    public static string Resolve(string chosen, IReadOnlyCollection<string> working) => chosen switch
+    {
+        "auto" => working.FirstOrDefault() ?? "x264",
+        _ => working.Contains(chosen) ? chosen : "x264",
+    };
+
+    /// <summary>
     /// Argumentos ffmpeg del encoder de video (pix_fmt y GOP los pone el que
     /// llama). <paramref name="lowLatency"/>: afinación low-latency donde el
     /// encoder la ofrece.

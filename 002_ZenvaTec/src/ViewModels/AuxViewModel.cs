@@ -38,7 +38,7 @@ public sealed class AuxViewModel : ViewModelBase
     public string TargetText => "→ " + Player.TargetText;
 
     /// <summary>True when the deck goes to the air.</summary>
-    public bool IsAir => Player.Definition.Target == AuxTarget.Playout;
+    public bool IsAir => Player.Definition.Target == AuxTarget.Air;
 
     private string _problem = "";
 
@@ -128,10 +128,10 @@ public sealed class AuxViewModel : ViewModelBase
     {
         // A deck routed to the studio depends on the main player's card, so its absence is
         // reported before any route problem.
-        var matrixGone = Player.Definition.Target == AuxTarget.Studio && !_masterRunning();
+        var matrixGone = Player.Definition.Target == AuxTarget.Streaming && !_masterRunning();
         Problem = matrixGone ? "Sin tarjeta del máster" : Player.Route.Problem ?? "";
 
-        if (Player.State == AuxPlayState.Idle) { Progress = 0; TimeText = ""; return; }
+        if (Player.State == AuxPlayState.Stopped) { Progress = 0; TimeText = ""; return; }
 
         var position = Player.Input.Position;
         if (!position.HasTimeline) { Progress = 0; TimeText = position.IsLive ? "EN VIVO" : ""; return; }

@@ -46,7 +46,7 @@ public sealed class InputTileViewModel : ViewModelBase
     /// <summary>Human kind label for the tooltip/details.</summary>
     public string KindText => Input.Kind switch
     {
-        InputKind.Playlist => "Playlist",
+        InputKind.Automation => "Playlist",
         InputKind.Video => "Video",
         InputKind.Camera => "Cámara",
         InputKind.Stream => "Stream",
@@ -55,7 +55,7 @@ public sealed class InputTileViewModel : ViewModelBase
         InputKind.Microphone => "Micrófono",
         InputKind.YouTube => "YouTube",
         InputKind.VirtualSet => "Set virtual",
-        InputKind.Capture => "Captura",
+        InputKind.WindowCapture => "Captura",
         InputKind.Ndi => "NDI",
         _ => ""
     };
@@ -63,7 +63,7 @@ public sealed class InputTileViewModel : ViewModelBase
     /// <summary>Glyph for the kind badge on the thumbnail.</summary>
     public string KindGlyph => Input.Kind switch
     {
-        InputKind.Playlist => "\uE8FD",    // Timeline
+        InputKind.Automation => "\uE8FD",    // Timeline
         InputKind.Video => "\uE714",       // Video
         InputKind.Camera => "\uE722",      // Camera
         InputKind.Stream => "\uE774",      // Globe
@@ -72,14 +72,14 @@ public sealed class InputTileViewModel : ViewModelBase
         InputKind.Microphone => "\uE720",  // Microphone
         InputKind.YouTube => "\uE768",     // Play
         InputKind.Ndi => "\uE839",         // Antenna
-        InputKind.Capture => "\uE7F4",     // Monitor
+        InputKind.WindowCapture => "\uE7F4",     // Monitor
         _ => "\uE7C3"
     };
 
     /// <summary>
     /// Automation is the Playlist input. It can never be removed or powered off.
     /// </summary>
-    public bool IsAutomation => Input.Kind == InputKind.Playlist;
+    public bool IsAutomation => Input.Kind == InputKind.Automation;
     public bool CanRemove => !IsAutomation;
     public bool IsEnabled => Input.Definition.Enabled;
     public bool CanPowerOff => !IsAutomation;
@@ -111,8 +111,8 @@ public sealed class InputTileViewModel : ViewModelBase
     /// </summary>
     public string StateText => Input.State switch
     {
-        InputState.Playing => "En vivo",
-        InputState.Opening => "Conectando…",
+        InputState.Live => "En vivo",
+        InputState.Starting => "Conectando…",
         InputState.Ended => "Terminó",
         InputState.Error => Input.LastError ?? "Error",
         _ => IsAutomation || IsEnabled ? "Detenida" : "Apagada"

@@ -12,8 +12,8 @@ using ZenvaTec.Engine;
 using ZenvaTec.Engine.Inputs;
 using ZenvaTec.Helpers;
 using ZenvaTec.Models;
-using ZenvaTec.Models.Preview;
 using ZenvaTec.Services;
+using ZenvaTec.Services.Streaming;
 using MediaType = ZenvaTec.Models.MediaType;
 
 namespace ZenvaTec.ViewModels
@@ -108,7 +108,7 @@ namespace ZenvaTec.ViewModels
                          { Allowed = Entitlements.Commercials };
             Graphics = new GraphicsService(Logger)
                        { Animated = new AnimatedGraphics(Engine, Logger) };
-            TitleTemplates = new TitleTemplateService(ViewModels.App.AppDataPath, Logger);
+            TitleTemplates = new TitleTemplateService(App.AppDataPath, Logger);
             Graphics.Templates = TitleTemplates;
             // The first read creates a default brand and stores it in Settings.
             Graphics.Brand = () => Settings.Brand ??= new BrandTheme();
@@ -129,7 +129,7 @@ namespace ZenvaTec.ViewModels
             // como si fuera vMix.
             Vmix = new VmixService(Settings, Logger);
             Streaming = new StreamHub(Engine, Outputs, Storage, Logger, () => Settings,
-                                       ViewModels.App.AppDataPath)
+                                       App.AppDataPath)
                         // pide el limite que toca en ese momento.
                         { Limits = () => License.Entitlements };
             MigrateOldStreamingSettings();
@@ -403,10 +403,9 @@ namespace ZenvaTec.ViewModels
             var sounding = _currentItem != null && PlaylistItems.Contains(_currentItem)
                 ? _currentItem : null;
             var s = Playback.GetState();
-            // Buffering and Opening count as playing, so a track caught while loading is still
-            // resumed.
-            bool wasPlaying = s == PlaybackState.Playing || s == PlaybackState.Buffering ||
-                              s == PlaybackState.Opening;
+            // Buffering (which PlaybackService also reports while opening) counts as playing, so
+            // a track caught while loading is still resumed.
+            bool wasPlaying = s == PlaybackState.Playing || s == PlaybackState.Buffering;
             // Position is floored at zero. When nothing was playing, both position and length stay
             // 0.
             long pos = wasPlaying ? Math.Max(0, Playback.GetTimeMs()) : 0;
@@ -514,7 +513,7 @@ namespace ZenvaTec.ViewModels
             }
             // When the track should move on, a plain Resume becomes NextTrack. An explicit
             // RestartTrack is still honoured.
-            var after = rp.GoNextReason != null && rp.After == AfterBreak.Resume
+            var after = rp.GoNextReason != null && rp.After == AfterBreak.ContinueWhereItWas
                 ? AfterBreak.NextTrack : rp.After;
             switch (after)
             {
@@ -556,8 +555,9 @@ namespace ZenvaTec.ViewModels
                         // the volume is restored.
                         int gen = _playGeneration;
                         // Waits until playback reaches one second before the resume point. For
-                        // example, at = 90000 waits for 89000, and at = 500 waits for 0.
-                        if (await WaitForPlaybackAsync(gen, Math.Max(0, at - 1000)))
+                        // example, at = 90000 waits for 89000, and at = 500 waits for 0. It waits
+                        // 5 s at most, since the program stays silent meanwhile.
+                        if (await WaitForPlaybackAsync(gen, Math.Max(0, at - 1000), 5000))
                             Logger.Info($"Retomada «{target.DisplayTitle}»: suena en {Playback.GetTimeMs() / 1000.0:0.0} s");
                         if (dip) await Task.Delay(160);
                         // Once black is lifted here, dip is cleared so the finally block does not

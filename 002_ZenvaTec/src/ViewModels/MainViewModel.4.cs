@@ -238,7 +238,7 @@ public partial class MainViewModel : ViewModelBase
             // Paths are de-duplicated without regard to case, and the first occurrence wins with
             // its lead and kind. A spot that is already queued as a list file keeps the list's
             // kind.
-            if (path != null && seen.Add(path)) jobs.Add(new LoudnessScanner.Job(path, lead, kind));
+            if (path != null && seen.Add(path)) jobs.Add(new LoudnessScanner.Job(path, lead ?? 0));
         }
 
         // Arriba de todo va lo que ya viene entrando: lo que la transición pone a sonar

@@ -8,11 +8,9 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using ZenvaTec.Design;
 using ZenvaTec.Helpers;
 using ZenvaTec.Models;
 using ZenvaTec.Services;
-using ZenvaTec.Views.Dialogs;
 using Microsoft.Win32;
 using ZenvaTec.Engine;
 
@@ -89,7 +87,7 @@ namespace ZenvaTec.ViewModels
         private static bool CanSearchMoved(PlaylistItem item)
         {
             // Only tracks with a path that is not a web address are searched.
-            return item.EntryKind == PlaylistEntryKind.Track &&
+            return item.EntryKind == PlaylistEntryKind.File &&
                    !string.IsNullOrWhiteSpace(item.FilePath) &&
                    !item.FilePath.Contains("://");
         }

@@ -5,12 +5,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using ZenvaTec.Commands;
 using ZenvaTec.Helpers;
 using ZenvaTec.Models;
 using ZenvaTec.Services;
 using ZenvaTec.Engine;
-using ZenvaTec.Windows;
 
 namespace ZenvaTec.ViewModels
 {
@@ -149,7 +147,7 @@ namespace ZenvaTec.ViewModels
         private void TriggerTrackChangeCG(PlaylistItem item)
         {
             CancelPendingNowPlaying();
-            var isWatching = (item.EntryKind == PlaylistEntryKind.Media || item.EntryKind == PlaylistEntryKind.RandomFile)
+            var isWatching = (item.EntryKind == PlaylistEntryKind.File || item.EntryKind == PlaylistEntryKind.RandomFile)
                              && IsMovie(item);
             if (isWatching ? !Settings.ShowWatchingCaption : !Settings.ShowNowPlayingCaption) return;
 
@@ -577,7 +575,7 @@ namespace ZenvaTec.ViewModels
         public string NextTitle => GetNextItem()?.DisplayTitle ?? "—";
         public string NextArtist => GetNextItem()?.Artist ?? string.Empty;
 
-        private PlaylistItem? GetNextItem() => NextInMode(preview: true);
+        private PlaylistItem? GetNextItem() => NextInMode(atTrackEnd: true);
 
         /// <summary>
         /// Recalcula qué fila de la playlist está a punto de salir al aire.
@@ -646,9 +644,9 @@ namespace ZenvaTec.ViewModels
         public bool AutoMode
         {
             get => _autoMode;
-            // Turning auto on from Manual picks Sequential and keeps any other auto mode; turning
-            // it off sets Manual.
-            set => PlayMode = value ? (_playMode == PlayMode.Manual ? PlayMode.Sequential : _playMode) : PlayMode.Manual;
+            // Turning auto on from Manual picks Auto and keeps any other auto mode; turning it off
+            // sets Manual.
+            set => PlayMode = value ? (_playMode == PlayMode.Manual ? PlayMode.Auto : _playMode) : PlayMode.Manual;
         }
 
         public bool ManualMode

@@ -257,7 +257,7 @@ public partial class MainViewModel : ViewModelBase
         Commercial.RaiseSpotStarting(spot);
         if (IsMissingLocalFile(spot.FilePath))
         {
-            HandleTrackFailure($"«{spot.FileName}» no encontrado ({spot.FilePath})", fatal: true);
+            HandleTrackFailure($"«{spot.FileName}» no encontrado ({spot.FilePath})", immediate: true);
             return;
         }
         // Each new play bumps the generation, so the crossfade watcher can fire once for this
@@ -266,7 +266,7 @@ public partial class MainViewModel : ViewModelBase
         if (Playback.Play(spot.FilePath))
             PlaybackStatus = spot.LogType == "Comercial" ? "COMERCIAL" : "CORTE";
         else
-            HandleTrackFailure($"el reproductor no pudo abrir «{spot.FileName}»", fatal: false);
+            HandleTrackFailure($"el reproductor no pudo abrir «{spot.FileName}»", immediate: false);
     }
 
     /// <summary>Acaba la tanda y vuelve al punto guardado; sin punto de vuelta, sigue la playlist</summary>
@@ -474,7 +474,7 @@ public partial class MainViewModel : ViewModelBase
             return (cb.Spots[ci].FilePath, Xf.Spot, cb.Spots[ci].Duration);
         }
         if (_currentItem == null) return null;
-        var nxt = NextInMode(advance: true);
+        var nxt = NextInMode(atTrackEnd: true);
         // If the mode would bring back the same item, as with a single-item list, there is nothing
         // to cross into.
         if (nxt == null || ReferenceEquals(nxt, _currentItem)) return null;

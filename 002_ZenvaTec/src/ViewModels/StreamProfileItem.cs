@@ -209,7 +209,7 @@ public sealed class StreamDestinationItem : ViewModelBase
 	private ZenvaTec.Engine.Output.NdiOutput? Ndi => Owner.Runner?.NdiOf(Destination.Id);
 
 	/// <summary>Falta el runtime de NDI: la salida no va a existir hasta que esté instalado.</summary>
-	public bool NeedsNdiRuntime => Ndi?.State == ZenvaTec.Engine.Output.NdiState.NeedsRuntime;
+	public bool NeedsNdiRuntime => Ndi?.State == ZenvaTec.Engine.Output.NdiState.NoRuntime;
 
 	/// <summary>El instalador oficial del runtime — el botón lo abre.</summary>
 	public static string NdiRuntimeUrl => ZenvaTec.Engine.Output.NdiOutput.RuntimeDownloadUrl;
@@ -227,8 +227,8 @@ public sealed class StreamDestinationItem : ViewModelBase
 	/// </summary>
 	private string NdiStateName => Ndi is not { } n ? "off" : n.State switch
 	{
-		ZenvaTec.Engine.Output.NdiState.Running => n.Connections > 0 ? "live" : "off",
-		ZenvaTec.Engine.Output.NdiState.NeedsRuntime or ZenvaTec.Engine.Output.NdiState.Problem => "warn",
+		ZenvaTec.Engine.Output.NdiState.Ready => n.Connections > 0 ? "live" : "off",
+		ZenvaTec.Engine.Output.NdiState.NoRuntime or ZenvaTec.Engine.Output.NdiState.Failed => "warn",
 		_ => "off"
 	};
 
@@ -243,9 +243,9 @@ public sealed class StreamDestinationItem : ViewModelBase
 		return ndi.State switch
 		{
 			ZenvaTec.Engine.Output.NdiState.Starting => "Iniciando NDI…",
-			ZenvaTec.Engine.Output.NdiState.NeedsRuntime => "Falta NDI Runtime: instálalo gratis desde ndi.link/NDIRedistV6",
-			ZenvaTec.Engine.Output.NdiState.Problem => "NDI no sale: " + (ndi.Problem ?? "error"),
-			ZenvaTec.Engine.Output.NdiState.Running => ndi.Connections switch
+			ZenvaTec.Engine.Output.NdiState.NoRuntime => "Falta NDI Runtime: instálalo gratis desde ndi.link/NDIRedistV6",
+			ZenvaTec.Engine.Output.NdiState.Failed => "NDI no sale: " + (ndi.Problem ?? "error"),
+			ZenvaTec.Engine.Output.NdiState.Ready => ndi.Connections switch
 			{
 				1 => "Listo · 1 receptor conectado",
 				> 1 => $"Listo · {ndi.Connections} receptores conectados",

@@ -47,7 +47,7 @@ public sealed class SwitcherViewModel : ViewModelBase
             // still loads.
             try
             {
-                _engine.AddInput(def, enabled: def.Enabled);
+                _engine.AddInput(def, start: def.Enabled);
             }
             catch (Exception ex)
             {
@@ -57,7 +57,7 @@ public sealed class SwitcherViewModel : ViewModelBase
 
         // El nivel, el diseño del video, las capas y la carátula de la automatización se guardan
         // en los ajustes y se aplican a su entrada al arrancar.
-        InputSource? garvolinEntry = _engine.Inputs.FirstOrDefault(i => i.Kind == InputKind.AutomationBus);
+        InputSource? garvolinEntry = _engine.Inputs.FirstOrDefault(i => i.Kind == InputKind.Automation);
         if (garvolinEntry != null)
         {
             // Built-in inputs are not in the stored bank, so their settings are taken from the app
@@ -309,8 +309,8 @@ public sealed class SwitcherViewModel : ViewModelBase
         var index = 1;
         foreach (var input in _engine.Inputs)
         {
-            // Las listas de reproducción y las capas de archivo no llevan casilla.
-            if (input.Kind == InputKind.Playlist || input.Definition.LayerOnly) continue;
+            // Las listas de reproducción (los AUX) y las capas de archivo no llevan casilla.
+            if (input.Kind == InputKind.Aux || input.Definition.LayerOnly) continue;
             var tile = new InputTileViewModel(input, index++);
             tile.SetThumbnail(_engine.Video.ThumbnailOf(input));
             RefreshOverlayFlags(tile);
@@ -340,7 +340,7 @@ public sealed class SwitcherViewModel : ViewModelBase
     private void SaveLevels()
     {
         SaveInputs();
-        var garvolinEntry = _engine.Inputs.FirstOrDefault(i => i.Kind == InputKind.AutomationBus);
+        var garvolinEntry = _engine.Inputs.FirstOrDefault(i => i.Kind == InputKind.Automation);
         // The automation gain is kept only in settings. Settings are written again only when that
         // gain differs from the stored value.
         if (garvolinEntry == null || _settings.AutomationGainDb == garvolinEntry.Definition.GainDb) return;
@@ -380,7 +380,7 @@ public sealed class SwitcherViewModel : ViewModelBase
     /// <param name="definition">Entrada nueva ya armada, con su Source apuntando al archivo guardado en el banco.</param>
     public void AddInput(InputDefinition definition)
     {
-        _engine.AddInput(definition, enabled: true);
+        _engine.AddInput(definition, start: true);
         SaveInputs();
     }
 
@@ -398,7 +398,7 @@ public sealed class SwitcherViewModel : ViewModelBase
             // Anything else is skipped without a log entry.
             InputKind? kind = ImageExtensions.Contains(ext)
                 ? InputKind.Image
-                : Helpers.MediaTypeDetector.IsSupportedMedia(path) ? InputKind.File : null;
+                : Helpers.MediaTypeDetector.IsSupportedMedia(path) ? InputKind.Video : null;
             if (kind == null) continue;
             // The path SafeImage returns becomes the Source. Null means the image cannot be used.
             var source = kind == InputKind.Image ? SafeImage.UsablePath(path) : path;
@@ -413,7 +413,7 @@ public sealed class SwitcherViewModel : ViewModelBase
                 Kind = kind.Value,
                 Source = source,
                 Loop = true,
-            }, enabled: true);
+            }, start: true);
             added++;
         }
         // The bank is saved once per batch. Nothing is saved or logged when no file was added.
@@ -467,7 +467,7 @@ public sealed class SwitcherViewModel : ViewModelBase
         // Quitar y crear de nuevo: la fuente vieja se suelta por completo — jamás dos
         // consumidores de una misma cámara o red.
         _engine.RemoveInput(source);
-        var created = _engine.AddInput(updated, enabled: updated.Enabled);
+        var created = _engine.AddInput(updated, start: updated.Enabled);
         _engine.MoveInput(created, position);
         if (wasProgram) _engine.Video.SetProgram(created);
         if (wasPreview) _engine.Video.SetPreview(created);
@@ -481,14 +481,14 @@ public sealed class SwitcherViewModel : ViewModelBase
     {
         var inputs = _engine.Inputs.ToList();
         // Same filter as RebuildTiles, so positions match the tile order. Example: engine
-        // [automation, playlist, A, B] gives visible [automation, A, B]. Moving B up targets A,
+        // [automation, aux, A, B] gives visible [automation, A, B]. Moving B up targets A,
         // which is engine index 2.
-        var visible = inputs.Where(i => i.Kind != InputKind.Playlist && !i.Definition.LayerOnly).ToList();
+        var visible = inputs.Where(i => i.Kind != InputKind.Aux && !i.Definition.LayerOnly).ToList();
         var visiblePosition = visible.IndexOf(tile.Input);
         var target = visiblePosition + delta;
         // When the automation is first, index 0 is off limits. Moving the first user input up does
         // nothing.
-        var floor = visible.Count > 0 && visible[0].Kind == InputKind.AutomationBus ? 1 : 0; // la automatización queda primera
+        var floor = visible.Count > 0 && visible[0].Kind == InputKind.Automation ? 1 : 0; // la automatización queda primera
         if (visiblePosition < 0 || target < floor || target >= visible.Count) return;
         _engine.MoveInput(tile.Input, inputs.IndexOf(visible[target]));
         SaveInputs();
@@ -556,7 +556,7 @@ public sealed class SwitcherViewModel : ViewModelBase
         // cover settings are written to the settings instead.
         _storage.SaveInputs(_engine.Inputs.Where(i => !i.Kind.IsBuiltIn()).Select(i => i.Definition));
         // El diseño del video, las capas y la carátula de la automatización van en los ajustes.
-        var garvolin = _engine.Inputs.FirstOrDefault(i => i.Kind == InputKind.AutomationBus);
+        var garvolin = _engine.Inputs.FirstOrDefault(i => i.Kind == InputKind.Automation);
         if (garvolin != null)
         {
             _settings.AutomationLayout = garvolin.Definition.Layout;
@@ -576,12 +576,12 @@ public sealed class SwitcherViewModel : ViewModelBase
     {
         definition.LayerOnly = true;
         // Flujos en bucle, como cualquier capa: es un medio de complemento, no un corte programado.
-        if (definition.Kind == InputKind.File)
+        if (definition.Kind == InputKind.Video)
         {
             definition.Loop = true;
             definition.Muted = true; // su audio no compite con lo de al aire hasta que lo decidan
         }
-        var created = _engine.AddInput(definition, enabled: true);
+        var created = _engine.AddInput(definition, start: true);
         _logger.Info($"Capa de archivo agregada: «{definition.Name}» ({definition.Kind})");
         return created;
     }
@@ -759,9 +759,9 @@ public sealed class SwitcherViewModel : ViewModelBase
         SaveInputs();
     }
 
-    /// <summary>Entradas con video candidatas a ventana de información (todas salvo el reloj).</summary>
+    /// <summary>Entradas con video candidatas a ventana de información.</summary>
     public IEnumerable<InputSource> BoxCandidates =>
-        _engine.Inputs.Where(i => i.HasVideo && i.Kind != InputKind.Clock);
+        _engine.Inputs.Where(i => i.HasVideo);
 
     #endregion
 }

@@ -169,7 +169,7 @@ public partial class AuxPanel : UserControl
         var target = new MenuItem { Header = "Destino" };
         AutomationProperties.SetAutomationId(target, "AuxTargetMenu");
 
-        // A Device entry is checked only when its id matches DeviceId, ignoring case, so just one
+        // An Output entry is checked only when its id matches DeviceId, ignoring case, so just one
         // output shows the tick. Other targets compare the target alone.
         void AddTarget(string header, AuxTarget t, string device = "", string name = "")
         {
@@ -179,7 +179,7 @@ public partial class AuxPanel : UserControl
                 Header = header,
                 IsCheckable = true,
                 IsChecked = def.Target == t
-                    && (t != AuxTarget.Device || string.Equals(def.DeviceId, device, StringComparison.OrdinalIgnoreCase))
+                    && (t != AuxTarget.Output || string.Equals(def.DeviceId, device, StringComparison.OrdinalIgnoreCase))
             };
             mi.Click += (_, _) => Do.SetTarget(Aux, t, device, name);
             target.Items.Add(mi);
@@ -187,8 +187,8 @@ public partial class AuxPanel : UserControl
 
         AddTarget("Aire", AuxTarget.Air);
         foreach (var (id, name) in Do.OutputDevices())
-            AddTarget("Salida: " + name, AuxTarget.Device, id, name);
-        AddTarget("Streaming", AuxTarget.Stream);
+            AddTarget("Salida: " + name, AuxTarget.Output, id, name);
+        AddTarget("Streaming", AuxTarget.Streaming);
         AddTarget("Cue", AuxTarget.Cue);
         menu.Items.Add(target);
 

@@ -132,7 +132,7 @@ public partial class CameraInputPanel
         TxtModes.Text = modes.Count == 0
             ? "La cámara no dijo qué formatos tiene: se abre en automático."
             : CaptureDevices.AutoMode(modes) is { } best
-                ? "Automático elige " + CaptureDevices.Describe(best.M.Width, best.M.Height, best.M.Format, best.Fps) + "."
+                ? "Automático elige " + CaptureDevices.Describe(best.Mode.Width, best.Mode.Height, best.Mode.Format, best.Fps) + "."
                 : "";
 
         // Restore what the InputDefinition said, once -- later the user decides.

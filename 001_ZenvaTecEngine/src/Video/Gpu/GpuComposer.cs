@@ -90,15 +90,15 @@ sealed class GpuComposer : IComposer
     {
         _format = format;
         MonitorFormat = MonitorSize(format);
-        _program = new GpuTarget(_gpu, Format.B8G8R8A8_UNorm, format.Width, format.Height, 4, cpuRead: true);
-        _scene = new GpuTarget(_gpu, Format.B8G8R8A8_UNorm, format.Width, format.Height, 4, cpuRead: false);
-        _y = new GpuTarget(_gpu, Format.R8_UNorm, format.Width, format.Height, 1, cpuRead: true);
+        _program = new GpuTarget(_gpu, Format.B8G8R8A8_UNorm, format.Width, format.Height, 4, readable: true);
+        _scene = new GpuTarget(_gpu, Format.B8G8R8A8_UNorm, format.Width, format.Height, 4, readable: false);
+        _y = new GpuTarget(_gpu, Format.R8_UNorm, format.Width, format.Height, 1, readable: true);
         // The chroma target is half width and half height with two bytes per texel, so each row
         // holds Width bytes. At 1920x1080 it is 960x540 texels of 1920 bytes per row, which
         // matches what ReadNv12 copies.
-        _uv = new GpuTarget(_gpu, Format.R8G8_UNorm, format.Width / 2, format.Height / 2, 2, cpuRead: true);
-        _monitor = new GpuTarget(_gpu, Format.B8G8R8A8_UNorm, MonitorFormat.Width, MonitorFormat.Height, 4, cpuRead: true);
-        _preview = new GpuTarget(_gpu, Format.B8G8R8A8_UNorm, MonitorFormat.Width, MonitorFormat.Height, 4, cpuRead: true);
+        _uv = new GpuTarget(_gpu, Format.R8G8_UNorm, format.Width / 2, format.Height / 2, 2, readable: true);
+        _monitor = new GpuTarget(_gpu, Format.B8G8R8A8_UNorm, MonitorFormat.Width, MonitorFormat.Height, 4, readable: true);
+        _preview = new GpuTarget(_gpu, Format.B8G8R8A8_UNorm, MonitorFormat.Width, MonitorFormat.Height, 4, readable: true);
         _nv12 = new byte[BgraToNv12.Bytes(format.Width, format.Height)];
 
         _overlay = _gpu.Device.CreateTexture2D(new Texture2DDescription(
@@ -141,7 +141,7 @@ sealed class GpuComposer : IComposer
 
             using var expected = new FrameBuffer(w, h);
             using var source = new GpuSource(gpu);
-            using var target = new GpuTarget(gpu, Format.B8G8R8A8_UNorm, w, h, 4, cpuRead: true);
+            using var target = new GpuTarget(gpu, Format.B8G8R8A8_UNorm, w, h, 4, readable: true);
             int worst = 0;
 
             fixed (byte* p = plane)
@@ -217,7 +217,7 @@ sealed class GpuComposer : IComposer
             DrawScene(job.From, job.Find, tick);
             // The incoming scene is blended over the outgoing one with weight T.
             _gpu.Draw(
-                GpuDevice.Shader.Copy,
+                GpuDevice.Shader.Image,
                 GpuDevice.Blend.Alpha, RectF.Full, RectF.Full, _scene.Shader, null,
                 job.T, default, default, 0, 16f / 9f);
         }
@@ -254,7 +254,7 @@ sealed class GpuComposer : IComposer
         if (job.Black > 0)
         {
             // The fade to black is a black quad whose alpha is Black.
-            _gpu.Draw(GpuDevice.Shader.Black, GpuDevice.Blend.Alpha, RectF.Full, RectF.Full,
+            _gpu.Draw(GpuDevice.Shader.Solid, GpuDevice.Blend.Alpha, RectF.Full, RectF.Full,
                 null, null, 1, default, new System.Numerics.Vector4(0, 0, 0, job.Black), 0, 16f / 9f);
         }
 
@@ -265,10 +265,10 @@ sealed class GpuComposer : IComposer
             // The output planes are drawn from the program after every overlay, so NV12 carries
             // all of them.
             _y.Bind();
-            _gpu.Draw(GpuDevice.Shader.LumaPlane, GpuDevice.Blend.Opaque, RectF.Full, RectF.Full,
+            _gpu.Draw(GpuDevice.Shader.ToY, GpuDevice.Blend.Opaque, RectF.Full, RectF.Full,
                 _program.Shader, null, 1, default, default, 0, 16f / 9f);
             _uv.Bind();
-            _gpu.Draw(GpuDevice.Shader.ChromaPlane, GpuDevice.Blend.Opaque, RectF.Full, RectF.Full,
+            _gpu.Draw(GpuDevice.Shader.ToUV, GpuDevice.Blend.Opaque, RectF.Full, RectF.Full,
                 _program.Shader, null, 1, default, default, 0, 16f / 9f);
 
             // Shader inputs are unbound before the program texture is used as a target or read
@@ -282,7 +282,7 @@ sealed class GpuComposer : IComposer
             // El monitor reducido: una sola pasada rebaja la señal al
             // tamaño del panel.
             _monitor.Bind();
-            _gpu.Draw(GpuDevice.Shader.Copy, GpuDevice.Blend.Opaque, RectF.Full, RectF.Full,
+            _gpu.Draw(GpuDevice.Shader.Image, GpuDevice.Blend.Opaque, RectF.Full, RectF.Full,
                 _program.Shader, null, 1, default, default, 0, 16f / 9f);
             UnbindShaderInputs();
             _monitor.Readback((data, pitch) => outputs.Monitor.Publish(data, pitch, timestamp),
@@ -329,7 +329,7 @@ sealed class GpuComposer : IComposer
             {
                 // One thumbnail target is kept per source; ForgetUnused drops it along with the
                 // source.
-                _thumbs[input] = thumb = new GpuTarget(_gpu, Format.B8G8R8A8_UNorm, ThumbWidth, ThumbHeight, 4, cpuRead: true);
+                _thumbs[input] = thumb = new GpuTarget(_gpu, Format.B8G8R8A8_UNorm, ThumbWidth, ThumbHeight, 4, readable: true);
             }
             thumb.Bind();
             _gpu.Clear(thumb.View);
@@ -453,7 +453,7 @@ sealed class GpuComposer : IComposer
             var recorte = new RectF((float)(targetX0 + (targetX1 - targetX0) * u0), (float)(targetY0 + (targetY1 - targetY0) * v0),
                 (float)(targetX0 + (targetX1 - targetX0) * u1), (float)(targetY0 + (targetY1 - targetY0) * v1));
             var pedazo = new RectF((float)u0, (float)v0, (float)u1, (float)v1);
-            _gpu.Draw(source.IsNv12 ? GpuDevice.Shader.Nv12Warp : GpuDevice.Shader.Warp,
+            _gpu.Draw(source.IsNv12 ? GpuDevice.Shader.UvNv12 : GpuDevice.Shader.UvImage,
                 GpuDevice.Blend.Premultiplied, recorte, pedazo, source.View0, source.View1,
                 1, matrix, default, 0, 16f / 9f, UvTexture(uv, ticks), crop, input.HasAlpha && !source.IsNv12);
             return;
@@ -471,12 +471,12 @@ sealed class GpuComposer : IComposer
         else if (input.HasAlpha)
         {
             // Inputs with alpha always use premultiplied blending, whatever the opacity.
-            _gpu.Draw(GpuDevice.Shader.Passthrough, GpuDevice.Blend.Premultiplied, at, crop, source.View0, null,
+            _gpu.Draw(GpuDevice.Shader.ImageAlpha, GpuDevice.Blend.Premultiplied, at, crop, source.View0, null,
                 opacity, default, default, radians, vertical);
         }
         else
         {
-            _gpu.Draw(GpuDevice.Shader.Copy, blend, at, crop, source.View0, null,
+            _gpu.Draw(GpuDevice.Shader.Image, blend, at, crop, source.View0, null,
                 opacity, default, default, radians, vertical);
         }
     }
@@ -491,12 +491,12 @@ sealed class GpuComposer : IComposer
         {
             fixed (ushort* data = map.Data)
             {
-                // R16G16 holds two ushorts per texel, so the row pitch is Width*4 bytes. The
+                // R16G16B16A16 holds the map's four ushorts per texel, so the row pitch is Width*8 bytes. The
                 // texture is immutable, so the data is given at creation while map.Data is pinned.
                 ID3D11Texture2D texture = _gpu.Device.CreateTexture2D(new Texture2DDescription(
-                    Format.R16G16_UNorm, (uint)map.Width, (uint)map.Height, 1, 1,
+                    Format.R16G16B16A16_UNorm, (uint)map.Width, (uint)map.Height, 1, 1,
                     BindFlags.ShaderResource, ResourceUsage.Immutable, CpuAccessFlags.None),
-                    [new SubresourceData((nint)data, (uint)(map.Width * 4), 0)]);
+                    [new SubresourceData((nint)data, (uint)(map.Width * 8), 0)]);
                 entry = new UvTextureEntry(texture, _gpu.Device.CreateShaderResourceView(texture));
             }
             _uvMaps[map] = entry;

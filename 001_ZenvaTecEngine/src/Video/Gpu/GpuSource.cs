@@ -100,7 +100,7 @@ internal sealed class GpuSource : IFrameUploader, IDisposable
         // Texture busy: the previous frame stays on screen.
         if (!KeyedMutex.TryAcquire(_sharedMutex, 1))
             return true;
-        // Acquired on key 1 and released on key 0.
+        // Acquired and released on key 0; the 1 above is a 1 ms wait.
         try { _gpu.Context.CopyResource(_bgra!, _shared!); }
         finally { _sharedMutex!.ReleaseSync(0); }
         // Updated only after a successful copy, so a busy texture is retried for the same sequence

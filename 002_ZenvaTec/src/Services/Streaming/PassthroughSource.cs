@@ -126,7 +126,7 @@ public sealed partial class PassthroughSource : IDisposable
         return (stream.Video, stream.Audio);
     }
 
-    private bool IsFile => _input.Kind == Engine.Inputs.InputKind.File;
+    private bool IsFile => _input.Kind == Engine.Inputs.InputKind.Video;
 
     //el único motivo para no copiar: códecs que los destinos no tragan
     private string? Incompatible(string? video)

@@ -46,7 +46,7 @@ public sealed class ProfileRunner(StreamProfile profile, MixEngine engine, Outpu
     public string? PassthroughProblem => _passthrough?.Problem ?? (Profile.IsPassthrough && SourceInput() is null ? "La entrada de este perfil ya no existe: elige otra." : null);
     public string? PassthroughCodecs => _passthrough?.Codecs;
     public NdiOutput? NdiOf(Guid destinationId) { lock (_ndi) return _ndi.GetValueOrDefault(destinationId); }
-    public bool NdiProblem { get { lock (_ndi) return _ndi.Values.Any(n => n.State is NdiState.Blocked or NdiState.Silent); } }
+    public bool NdiProblem { get { lock (_ndi) return _ndi.Values.Any(n => n.State is NdiState.NoRuntime or NdiState.Failed); } }
     /// <summary>
     /// Only relays need the encoder; NDI outputs do not count.
     /// </summary>

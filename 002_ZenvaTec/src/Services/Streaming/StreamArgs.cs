@@ -55,9 +55,10 @@ namespace ZenvaTec.Services.Streaming
             if (d.Kind == "SHOUTCAST")
                 return ShoutcastRelay(d, busPort);
             // -progress pipe:1 writes the relay's progress to stdout. audioOnly keeps only the
-            // audio in the copy.
+            // audio in the copy; Icecast maps its audio itself, and a second map would give the
+            // mp3 muxer two streams.
             var input = "-hide_banner -loglevel error -nostats -progress pipe:1 -i \"" + BusIn(busPort) + "\" " +
-                   (audioOnly ? "-map 0:a " : "") + "-c copy ";
+                   (audioOnly && d.Kind != "ICECAST" ? "-map 0:a " : "") + "-c copy ";
             // SRTL latency is in microseconds, so 200000 is 200 ms. Icecast maps audio only and
             // re-encodes it to MP3 at 44100 Hz, and quotes are stripped from the name to keep it a
             // single quoted argument. HLS uses 2 s segments to match the 2 s GOP, and 6 entries
