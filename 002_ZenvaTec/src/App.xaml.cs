@@ -4,6 +4,7 @@
  * applies the theme, shows the splash on a thread of its own, prepares the database, builds the
  * view model and the main window, and hands one to the other. The view model's Shutdown runs from
  * MainWindow.Window_Closing; OnExit only lets a downloaded update apply once the process is gone.
+ * AppDataPath and IsSystemShuttingDown, which the services read, are in App (App.2.cs).
  */
 
 using System.Windows;
@@ -16,21 +17,8 @@ using ZenvaTec.ViewModels;
 
 namespace ZenvaTec
 {
-    public partial class App : Application
+    public partial class ZenvaTecApp : Application
     {
-        /// <summary>
-        /// Carpeta de datos del usuario (%APPDATA%\ZenvaTec): ajustes, base de datos, registro,
-        /// licencia y espacios de trabajo. OnStartup la crea antes de que nada escriba en ella.
-        /// </summary>
-        public static string AppDataPath { get; } =
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ZenvaTec");
-
-        /// <summary>
-        /// Set when Windows logs off or shuts down, before the windows close; MainWindow passes it
-        /// to the view model's Shutdown so running streams resume on the next start.
-        /// </summary>
-        public static bool IsSystemShuttingDown { get; private set; }
-
         /// <summary>Null until the view model is built; the exception handlers log through it.</summary>
         private MainViewModel? _vm;
 
@@ -40,7 +28,7 @@ namespace ZenvaTec
             // Must come first: on Velopack's install, update and uninstall hooks it does its work and
             // exits before any window or file is touched.
             VelopackApp.Build().Run();
-            App app = new();
+            ZenvaTecApp app = new();
             app.InitializeComponent();
             app.Run();
         }
@@ -48,12 +36,12 @@ namespace ZenvaTec
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
-            Directory.CreateDirectory(AppDataPath);
+            Directory.CreateDirectory(App.AppDataPath);
             DispatcherUnhandledException += OnDispatcherUnhandledException;
             AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
 
             // Before any window: it merges the colors dictionary and hooks every window's title bar.
-            ThemeService.Initialize(AppDataPath);
+            ThemeService.Initialize(App.AppDataPath);
 
             StartupSplashWindow splash = ShowSplash();
             SetStatus(splash, "Preparando la base de datos…");
@@ -83,7 +71,7 @@ namespace ZenvaTec
         protected override void OnSessionEnding(SessionEndingCancelEventArgs e)
         {
             // Set before WPF closes the windows, so Window_Closing already sees it.
-            IsSystemShuttingDown = true;
+            App.IsSystemShuttingDown = true;
             base.OnSessionEnding(e);
         }
 

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -108,11 +107,8 @@ public class LicensingTests
 /// <summary>What these tests share: a logger, free ports and small loopback peers.</summary>
 internal static class ServiceTestKit
 {
-    /// <summary>
-    /// The real LoggingService without its constructor, which reads App.AppDataPath (a WPF type
-    /// that does not load on Linux); it writes no file and still raises LogWritten.
-    /// </summary>
-    public static LoggingService Logger() => (LoggingService)RuntimeHelpers.GetUninitializedObject(typeof(LoggingService));
+    /// <summary>The real LoggingService, writing under App.AppDataPath (a temporary folder, see AppDataFolder).</summary>
+    public static LoggingService Logger() => new();
 
     public static int FreePort()
     {

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using ZenvaTec.Engine;
 using ZenvaTec.Engine.Audio;
 using ZenvaTec.Models;
@@ -20,12 +19,7 @@ public sealed class PlayoutTests : IDisposable
         try { Directory.Delete(_dir, true); } catch { }
     }
 
-    /// <summary>
-    /// LoggingService's constructor puts its file under App.AppDataPath, and App (a WPF
-    /// Application) can't load on Linux. Without that constructor the service logs to its
-    /// listeners only (file logging stays off), which is all these services need.
-    /// </summary>
-    private static LoggingService Logger() => (LoggingService)RuntimeHelpers.GetUninitializedObject(typeof(LoggingService));
+    private static LoggingService Logger() => new LoggingService();
 
     private string Wav(string name, string filter, double seconds)
     {

@@ -54,7 +54,7 @@ public sealed class AuxRoute : IPcmTap, IDisposable
     internal bool HasTap => Mixed != null;
     internal void RaiseMixed(float[] buffer, int offset, int count) => Mixed?.Invoke(buffer, offset, count);
 
-    internal bool InAir => Target == AuxTarget.Output && _active;
+    internal bool InAir => Target == AuxTarget.Air && _active;
     internal bool OutputOpen => _output?.IsOpen == true;
 
     /// <summary>Explica por qué el Aux no suena.</summary>

@@ -67,7 +67,7 @@ public sealed class AnimatedGraphics
         Shown shown;
         lock (_sync)
         {
-            shown = new Shown(source, layout, (float)Math.Clamp(opacity, 0, 1), zIndex, ++_order);
+            shown = new Shown(source, layout, (float)opacity, zIndex, ++_order);
             _shown[tag] = shown;
             Publish();
         }

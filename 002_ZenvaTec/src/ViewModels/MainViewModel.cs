@@ -96,7 +96,7 @@ public partial class MainViewModel : ViewModelBase
     private string? _playbackStatus;
     private string? _engineStatus;
     private string? _playlistSearch;
-    private readonly MeterBallistics _masterMeter;
+    private readonly MeterBallistics _masterMeter = new();
     private MeterReading _vu;
     private DispatcherTimer? _settingsSave;
     private bool _witnessFolderAsked;
@@ -585,7 +585,7 @@ public partial class MainViewModel : ViewModelBase
     public ObservableCollection<PlaylistItem> PlaylistItems => Playlist.Items;
     public ObservableCollection<ScheduledEvent> Events => Scheduler.Events;
     public ObservableCollection<ScheduledCommercial> CommercialBreaks => Commercial.ScheduledBreaks;
-    public ObservableCollection<string> LogEntries { get; }
+    public ObservableCollection<string> LogEntries { get; } = new();
 
     public SwitcherViewModel Switcher { get; }
 

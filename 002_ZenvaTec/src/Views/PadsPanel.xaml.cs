@@ -31,6 +31,7 @@ public partial class PadsPanel : UserControl
         Detach();
         _pads = pads;
         _pads.PagesChanged += ShowPages;
+        _pads.PlayingPagesChanged += ShowPages;
         _pads.PropertyChanged += Pads_PropertyChanged;
         ShowPages();
     }
@@ -39,6 +40,7 @@ public partial class PadsPanel : UserControl
     {
         if (_pads == null) return;
         _pads.PagesChanged -= ShowPages;
+        _pads.PlayingPagesChanged -= ShowPages;
         _pads.PropertyChanged -= Pads_PropertyChanged;
         _pads = null;
     }
@@ -51,7 +53,8 @@ public partial class PadsPanel : UserControl
     private void ShowPages()
     {
         if (_pads == null) return;
-        PageList.ItemsSource = _pads.Pages;
+        // A page with a pad still sounding is marked, so it can be found to stop it.
+        PageList.ItemsSource = _pads.Pages.Select((name, i) => _pads.IsPagePlaying(i) ? name + "  ▶" : name).ToList();
         PageList.SelectedIndex = _pads.Page;
     }
 
@@ -86,6 +89,11 @@ public partial class PadsPanel : UserControl
     private void PadLoop_Click(object sender, RoutedEventArgs e)
     {
         if (PadOf(sender) is { } pad) _pads?.SetLoop(pad, !pad.Loop);
+    }
+
+    private void PadColor_Click(object sender, RoutedEventArgs e)
+    {
+        if (PadOf(sender) is { } pad && (sender as MenuItem)?.Tag is string color) _pads?.SetColor(pad, color);
     }
 
     private void AddPage_Click(object sender, RoutedEventArgs e) => Do.AddPage();

@@ -90,6 +90,7 @@ public partial class PlaylistPanel : UserControl
     {
         MnuRepeat.IsChecked = SelectedTrack?.RepeatThis == true;
         MnuSkip.IsChecked = SelectedTrack?.IsSkipped == true;
+        MnuNoNormalize.IsChecked = SelectedTrack is { } t && Vm?.LoudnessOf(t)?.NoNormalize == true;
         MnuSendToAux.Items.Clear();
         if (Vm is not { } vm) return;
         foreach (var aux in vm.AuxPlayers)
@@ -112,6 +113,13 @@ public partial class PlaylistPanel : UserControl
     private void MoveUp_Click(object sender, RoutedEventArgs e) => Move(up: true);
     private void MoveDown_Click(object sender, RoutedEventArgs e) => Move(up: false);
     private void Remove_Click(object sender, RoutedEventArgs e) => Remove();
+
+    private void NoNormalize_Click(object sender, RoutedEventArgs e) => Vm?.SetNoNormalize(Selected, MnuNoNormalize.IsChecked);
+
+    private void ContentKind_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as MenuItem)?.Tag is string kind) Vm?.SetContentKind(Selected, Enum.Parse<ContentKind>(kind));
+    }
 
     private void Metadata_Click(object sender, RoutedEventArgs e)
     {
