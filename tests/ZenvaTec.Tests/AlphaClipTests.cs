@@ -7,6 +7,7 @@ using ZenvaTec.Engine.Video;
 namespace ZenvaTec.Tests;
 
 /// <summary>Clips made here by ffmpeg: with alpha (QuickTime RLE, VP9 WebM) and without (H.264 MP4).</summary>
+[Collection(EngineCollection.Name)]
 public sealed class AlphaClipTests : IDisposable
 {
     private static readonly VideoFormat Format = new(160, 90, 25);

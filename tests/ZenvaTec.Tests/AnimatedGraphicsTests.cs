@@ -8,6 +8,7 @@ using ZenvaTec.Services;
 namespace ZenvaTec.Tests;
 
 /// <summary>Moving graphics: clips with alpha made here by ffmpeg, drawn on a MixEngine's program.</summary>
+[Collection(EngineCollection.Name)]
 public sealed class AnimatedGraphicsTests : IDisposable
 {
     private static readonly VideoFormat Format = new(160, 90, 25);

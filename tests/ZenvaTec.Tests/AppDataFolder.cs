@@ -12,3 +12,13 @@ internal static class AppDataFolder
     internal static void UseTemporaryFolder() =>
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("zenvatec-tests").FullName);
 }
+
+/// <summary>
+/// The test classes that start a whole MixEngine (LibVLC, the audio and video loops) run one after
+/// another: the program itself runs one engine, and two starting at once in one process can crash it.
+/// </summary>
+[CollectionDefinition(Name)]
+public sealed class EngineCollection
+{
+    public const string Name = "MixEngine";
+}

@@ -10,6 +10,7 @@ namespace ZenvaTec.Tests;
 /// The playout services: track edges, proof of play, the silence watch, the random folder and an
 /// AUX deck. Audio is made here by ffmpeg.
 /// </summary>
+[Collection(EngineCollection.Name)]
 public sealed class PlayoutTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("zt-playout-").FullName;

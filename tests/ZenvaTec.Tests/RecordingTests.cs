@@ -6,6 +6,7 @@ using ZenvaTec.Services;
 
 namespace ZenvaTec.Tests;
 
+[Collection(EngineCollection.Name)]
 public class RecordingServiceTests
 {
     [Fact]

@@ -138,10 +138,9 @@ public sealed class PlaylistController : Controller
 
     public void Rename(PlaylistDocument doc)
     {
-        var dlg = new NameDialog("Renombrar playlist", "Nombre (vacío = el del archivo):", doc.Name) { Owner = Owner };
+        var dlg = new NameDialog("Renombrar playlist", "Nombre de la pestaña:", doc.Name) { Owner = Owner };
         if (dlg.ShowDialog() != true || dlg.Value == doc.Name) return;
-        // Un nombre vacío devuelve la pestaña a su nombre automático.
-        Vm.RenameList(doc, dlg.Value.Length == 0 ? null : dlg.Value);
+        Vm.RenameList(doc, dlg.Value);
     }
 
     /// <summary>Pone la lista al aire desde <paramref name="from"/>: con <paramref name="cut"/>, ya; si no, al terminar lo que suena.</summary>

@@ -14,8 +14,6 @@ namespace ZenvaTec.Views;
 /// </summary>
 public partial class PlaylistPanel : UserControl
 {
-    /// <summary>Filas copiadas con Ctrl+C, que Ctrl+V inserta en cualquier lista abierta.</summary>
-    private static List<PlaylistItem> _clipboard = new();
     private Point? _dragFrom;
 
     public PlaylistPanel()
@@ -40,22 +38,27 @@ public partial class PlaylistPanel : UserControl
         return true;
     }
 
+    // En otra pestaña, la pista pasa al aire con su lista.
     private void Tracks_DoubleClick(object sender, MouseButtonEventArgs e)
     {
-        if (SelectedTrack is { } track) Vm?.Play(track);
+        if (SelectedTrack is { } track) Do.PlayList(Doc, track, true);
     }
 
     private void Tracks_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         bool ctrl = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
-        switch (e.Key)
+        bool alt = Keyboard.Modifiers.HasFlag(ModifierKeys.Alt);
+        // With Alt held, WPF reports the arrow in SystemKey.
+        switch (e.Key == Key.System ? e.SystemKey : e.Key)
         {
             case Key.Delete: Remove(); break;
-            case Key.Enter: if (SelectedTrack is { } t) Vm?.Play(t); break;
+            case Key.Enter: if (SelectedTrack is { } t) Do.PlayList(Doc, t, true); break;
+            case Key.Space when ctrl: CueSelected(); break;
             case Key.C when ctrl: Copy(); break;
+            case Key.X when ctrl: Copy(); Remove(); break;
             case Key.V when ctrl: Paste(); break;
-            case Key.Up when ctrl: Move(up: true); break;
-            case Key.Down when ctrl: Move(up: false); break;
+            case Key.Up when alt: Move(up: true); break;
+            case Key.Down when alt: Move(up: false); break;
             default: return;
         }
         e.Handled = true;
@@ -67,13 +70,18 @@ public partial class PlaylistPanel : UserControl
         doc.Service.RemoveMany(rows);
     }
 
-    private void Copy() => _clipboard = Selected;
+    private void Copy()
+    {
+        if (Vm is not { } vm) return;
+        vm.Lists.Clipboard.Clear();
+        vm.Lists.Clipboard.AddRange(Selected);
+    }
 
     private void Paste()
     {
-        if (Doc is not { } doc || _clipboard.Count == 0) return;
+        if (Doc is not { } doc || Vm is not { } vm || vm.Lists.Clipboard.Count == 0) return;
         int? at = SelectedTrack is { } t ? doc.Items.IndexOf(t) + 1 : null;
-        doc.Service.InsertCopies(_clipboard, at);
+        doc.Service.InsertCopies(vm.Lists.Clipboard, at);
     }
 
     private void Move(bool up)
@@ -103,7 +111,7 @@ public partial class PlaylistPanel : UserControl
         MnuSendToAux.IsEnabled = MnuSendToAux.Items.Count > 0 && SelectedTrack != null;
     }
 
-    private void Play_Click(object sender, RoutedEventArgs e) { if (SelectedTrack is { } t) Vm?.Play(t); }
+    private void Play_Click(object sender, RoutedEventArgs e) { if (SelectedTrack is { } t) Do.PlayList(Doc, t, true); }
     private void Cue_Click(object sender, RoutedEventArgs e) => CueSelected();
     private void CueNext_Click(object sender, RoutedEventArgs e) { if (SelectedTrack is { } t) Vm?.CueNext(t); }
     private void Repeat_Click(object sender, RoutedEventArgs e) { if (SelectedTrack is { } t) Vm?.ToggleRepeatThis(t); }

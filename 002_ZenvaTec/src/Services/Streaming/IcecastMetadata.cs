@@ -18,11 +18,12 @@ public static class IcecastMetadata
     {
         try
         {
-            // The same server, account and mount FFmpeg streams to.
+            // The same server, account and mount FFmpeg streams to; an icecast:// address without
+            // a port is on 8000, as for FFmpeg.
             var target = new Uri(StreamArgs.IcecastUrl(d));
             var user = target.UserInfo.Split(':', 2);
             bool latin = d.MetadataLatin1;
-            var url = $"http://{target.Host}:{target.Port}/admin/metadata?mode=updinfo" +
+            var url = $"http://{target.Host}:{(target.IsDefaultPort ? 8000 : target.Port)}/admin/metadata?mode=updinfo" +
                       $"&mount={Escape(target.AbsolutePath, Encoding.UTF8)}&song={Escape(song, latin ? Encoding.Latin1 : Encoding.UTF8)}" +
                       (latin ? "&charset=ISO-8859-1" : "");
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
