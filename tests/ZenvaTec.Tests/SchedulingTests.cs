@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using ZenvaTec.Data;
 using ZenvaTec.Models;
 using ZenvaTec.Services;
@@ -71,6 +72,28 @@ public sealed class SchedulingTests
         Assert.Empty(service.Query(start.AddSeconds(1), start.AddMinutes(1), 10).Where(e => e.Id == entry.Id));
         Assert.Contains("Total: 1 emisiones",
             ProofOfPlayReport.Html("Radio", "Tienda", start, start, service.Query(start.Date, start.Date.AddDays(1), 100).Where(e => e.Client == "Tienda")));
+    }
+
+    [Fact]
+    public void ABreakSavedWithSpotsReadsThemBackByBreakId_AndDeletingItRemovesThem()
+    {
+        using (var db = AppDbContext.Create())
+        {
+            db.Database.EnsureCreated();
+            AppDbContext.UpgradeSchema(db);
+        }
+        var cb = new CommercialBreak { Name = "Tanda 12:00", Spots = [new() { FilePath = "/tandas/a.mp3" }, new() { FilePath = "/tandas/b.mp3", SortOrder = 1 }] };
+        using (var db = AppDbContext.Create()) { db.CommercialBreaks.Add(cb); db.SaveChanges(); }
+
+        using (var db = AppDbContext.Create())
+        {
+            var spots = db.CommercialSpots.Where(s => s.BreakId == cb.Id).OrderBy(s => s.SortOrder).ToList();
+            Assert.Equal(["a.mp3", "b.mp3"], spots.Select(s => s.FileName));
+            Assert.Equal(2, db.CommercialBreaks.Include(b => b.Spots).Single(b => b.Id == cb.Id).Spots.Count);
+        }
+        // As CommercialService deletes: the break alone, its spots not loaded.
+        using (var db = AppDbContext.Create()) { db.CommercialBreaks.Remove(db.CommercialBreaks.Find(cb.Id)!); db.SaveChanges(); }
+        using (var db = AppDbContext.Create()) Assert.Empty(db.CommercialSpots.Where(s => s.BreakId == cb.Id));
     }
 
     [Fact]

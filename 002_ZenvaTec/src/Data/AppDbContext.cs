@@ -17,6 +17,11 @@ public class AppDbContext : DbContext
 
     public DbSet<TransmissionLogEntry> TransmissionLogs { get; set; } = null!;
 
+    // The spots of a break are linked by CommercialSpot.BreakId and go with their break.
+    protected override void OnModelCreating(ModelBuilder modelBuilder) =>
+        modelBuilder.Entity<CommercialBreak>().HasMany(b => b.Spots).WithOne()
+            .HasForeignKey(s => s.BreakId).OnDelete(DeleteBehavior.Cascade);
+
     public static string DatabasePath => System.IO.Path.Combine(App.AppDataPath, "zenvatec.db");
 
     public static AppDbContext Create()
