@@ -238,9 +238,10 @@ namespace ZenvaTec
             // left.
             SaveWorkspaceState();
             // ActualWidth and ActualHeight are stored even when maximized; RestoreLayout later
-            // caps them at the screen size minus 20.
+            // caps them at the screen size minus 20. settings.json keeps them for the next start.
             _vm.Settings.WindowWidth = ActualWidth;
             _vm.Settings.WindowHeight = ActualHeight;
+            _vm.Storage.SaveSettings(_vm.Settings);
             // Last step, after the window sizes have been written into Settings;
             // App.IsSystemShuttingDown is passed through as the shutdown flag.
             _vm.Shutdown(App.IsSystemShuttingDown);

@@ -296,15 +296,24 @@ public sealed class AudioMixer : ISampleProvider, IPcmTap, IDisposable
     private static bool InMaster(InputSource input) => input.Aux is null or { InAir: true };
 
     /// <summary>Lleva una fuente por su Aux: con su propio volumen, sin el del máster ni el ducking.
-    /// Si el Aux va al cue, la suma a la escucha previa.</summary>
+    /// Si el Aux va al cue o tiene su CUE encendido, la suma a la escucha previa.</summary>
     private void MixAux(InputSource input, AuxRoute aux, Span<float> temp, Span<float> pfl, long playhead)
     {
         int count = temp.Length;
         int frames = count / 2;
         // While the Aux card is still open, as during its delayed close, AuxOutput reads and
-        // meters the source. Reading it here as well would take its audio twice.
+        // meters the source. Reading it here as well would take its audio twice, so its CUE takes
+        // what the card played.
         if (aux.Target == AuxTarget.Output && aux.OutputOpen)
+        {
+            if (input.Cue && pfl.Length == count && aux.CueFeed.Read(temp, playhead))
+            {
+                for (int i = 0; i < count; i++)
+                    pfl[i] += temp[i];
+                _pflAny = true;
+            }
             return;
+        }
         // Only an active Aux to Cue or Streaming is processed here. A Streaming Aux reaches only
         // its Mixed listeners.
         if (!(aux.Active && aux.Target is AuxTarget.Cue or AuxTarget.Streaming))
@@ -349,7 +358,7 @@ public sealed class AudioMixer : ISampleProvider, IPcmTap, IDisposable
         }
         input.Levels.Add(peakL, peakR, sqL, sqR, frames);
         // Unlike in MixInput, this pre-listen comes after the source's gain.
-        if (aux.Target == AuxTarget.Cue && pfl.Length == count && audible)
+        if ((aux.Target == AuxTarget.Cue || input.Cue) && pfl.Length == count && audible)
         {
             for (int i = 0; i < count; i++)
                 pfl[i] += temp[i];

@@ -78,6 +78,8 @@ internal sealed class AuxOutput : ISampleProvider, IDisposable
             }
             _input.Levels.Add(peakL, peakR, sqL, sqR, frames);
         }
+        if (audible && _input.Cue)
+            _route.CueFeed.Enqueue(playhead, temp);
         // Raised on every block, silent ones included, so listeners get a continuous stream.
         _route.RaiseMixed(buffer, offset, count);
         return count;

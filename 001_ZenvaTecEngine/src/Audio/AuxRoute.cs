@@ -26,6 +26,7 @@ public sealed class AuxRoute : IPcmTap, IDisposable
         _airDevice = airDevice;
         _cueDevice = cueDevice;
         _masterRunning = masterRunning;
+        CueFeed = new TimedAudioQueue(clockUs, 1);
     }
 
     public AuxTarget Target { get; private set; }
@@ -55,6 +56,10 @@ public sealed class AuxRoute : IPcmTap, IDisposable
     internal void RaiseMixed(float[] buffer, int offset, int count) => Mixed?.Invoke(buffer, offset, count);
 
     internal bool InAir => Target == AuxTarget.Air && _active;
+
+    /// <summary>Lo que suena por la tarjeta del Aux con su CUE encendido, para la escucha previa
+    /// que arma el máster.</summary>
+    internal TimedAudioQueue CueFeed { get; }
     internal bool OutputOpen => _output?.IsOpen == true;
 
     /// <summary>Explica por qué el Aux no suena.</summary>

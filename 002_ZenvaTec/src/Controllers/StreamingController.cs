@@ -62,7 +62,8 @@ public sealed class StreamingController : Controller
             Name = profile.Name, Resolution = profile.Resolution, Fps = profile.Fps,
             VideoKbps = profile.VideoKbps, AudioKbps = profile.AudioKbps,
             Encoder = profile.Encoder, SourceInputId = profile.SourceInputId,
-            SourceInputName = profile.SourceInputName, AudioOnly = profile.AudioOnly,
+            SourceInputName = profile.SourceInputName, SourceAuxId = profile.SourceAuxId,
+            SourceAuxName = profile.SourceAuxName, AudioOnly = profile.AudioOnly,
             Type = profile.IsRadio ? "Radio" : "TV", AudioCodec = profile.AudioCodec,
             SampleRate = profile.SampleRate, Mono = profile.Mono,
         };
@@ -76,7 +77,7 @@ public sealed class StreamingController : Controller
         bool needsRestart = draft.Resolution != profile.Resolution || draft.Fps != profile.Fps
                             || draft.VideoKbps != profile.VideoKbps || draft.AudioKbps != profile.AudioKbps
                             || draft.Encoder != profile.Encoder || draft.Name != profile.Name || draft.AudioOnly != profile.AudioOnly
-                            || draft.SourceInputId != profile.SourceInputId
+                            || draft.SourceInputId != profile.SourceInputId || draft.SourceAuxId != profile.SourceAuxId
                             || draft.AudioCodec != profile.AudioCodec || draft.SampleRate != profile.SampleRate || draft.Mono != profile.Mono;
         if (wasRunning && needsRestart && !Confirm(
                 "El perfil está transmitiendo. Para aplicar los cambios se reinicia su codificación (sus destinos se cortan unos segundos). ¿Continuar?",
@@ -99,6 +100,8 @@ public sealed class StreamingController : Controller
         profile.Mono = draft.Mono;
         profile.SourceInputId = draft.SourceInputId;
         profile.SourceInputName = draft.SourceInputName;
+        profile.SourceAuxId = draft.SourceAuxId;
+        profile.SourceAuxName = draft.SourceAuxName;
         Hub.Save();
         if (wasRunning && needsRestart) Report(Hub.Start(profile));
     }

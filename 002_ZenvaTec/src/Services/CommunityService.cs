@@ -15,7 +15,7 @@ public sealed class CommunityService
 {
     public const int MaxText = 1000;
     public const int MaxLogBytes = 256 * 1024;
-    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
+    private static readonly HttpClient Http = new() { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
     private readonly Func<string> _server;
     private readonly string _appVersion;
     private readonly LoggingService _logger;
