@@ -4,7 +4,7 @@
  * applies the theme, shows the splash on a thread of its own, prepares the database, builds the
  * view model and the main window, and hands one to the other. The view model's Shutdown runs from
  * MainWindow.Window_Closing; OnExit only lets a downloaded update apply once the process is gone.
- * AppDataPath and IsSystemShuttingDown, which the services read, are in App (App.2.cs).
+ * AppDataPath and IsSystemShuttingDown, which the services read, are in App (App.cs).
  */
 
 using System.Windows;

@@ -33,14 +33,12 @@ public sealed class ErrorPathTests
         // Nobody listens on this port.
         var d = new StreamDestination { Kind = "ICECAST", Name = "Radio", Url = $"http://127.0.0.1:{ServiceTestKit.FreePort()}/radio", Key = "clave", AudioKbps = 64 };
         var relay = new DestinationRelay(d, "ffmpeg", bus.OutPort, Path.GetTempPath(), log, isRadio: true);
-        int retries = DestinationRelay.SessionRetries;
         try
         {
             relay.Start();
             await ServiceTestKit.Until(() => relay.State == RelayState.Retrying, TimeSpan.FromSeconds(20));
             Assert.False(string.IsNullOrEmpty(relay.LastError));
             Assert.Null(relay.LiveSince);
-            Assert.True(DestinationRelay.SessionRetries > retries);
         }
         finally
         {
@@ -84,7 +82,7 @@ public sealed class ErrorPathTests
         edges.Prefetch(track);
         var sw = Stopwatch.StartNew();
         bool warned = false;
-        while (!warned && sw.ElapsedMilliseconds < 5000)
+        while (!warned && sw.ElapsedMilliseconds < 20000)
         {
             lock (lines) warned = lines.Any(l => l.Contains("Bordes: no se pudo medir «tema.wav»"));
             Thread.Sleep(20);

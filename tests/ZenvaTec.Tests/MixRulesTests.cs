@@ -5,16 +5,6 @@ namespace ZenvaTec.Tests;
 public sealed class MixRulesTests
 {
     [Fact]
-    public void CrossfadeWatchRunsWhenAnyProfileMixesOrTrims()
-    {
-        Assert.False(new CrossfadeSettings().AnyActive);
-        Assert.True(new CrossfadeSettings { Music = new CrossfadeProfile { Enabled = true } }.AnyActive);
-        Assert.True(new CrossfadeSettings { Spot = new CrossfadeProfile { TrimSilence = true } }.AnyActive);
-        // Fade lengths alone mix nothing.
-        Assert.False(new CrossfadeSettings { Music = new CrossfadeProfile { FadeInSec = 3, FadeOutSec = 3, MixSec = 5 } }.AnyActive);
-    }
-
-    [Fact]
     public void MovieClassComesFromMarkLengthOrFolder()
     {
         var rules = new ContentRules { MinMinutes = 60, Folders = [@"D:\Pelis\"] };

@@ -1,5 +1,6 @@
 using ZenvaTec.Helpers;
 using ZenvaTec.Models;
+using ZenvaTec.Services;
 
 namespace ZenvaTec.Tests;
 
@@ -9,34 +10,23 @@ public sealed class PlaylistM3UTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    /// <summary>A list row made from an entry, field for field as PlaylistService.CreateItem does.</summary>
-    private static PlaylistItem Row(MediaItem m) => new()
-    {
-        EntryKind = m.EntryKind, FilePath = m.FilePath, Title = m.Title, Artist = m.Artist,
-        Duration = m.Duration, Type = m.Type, InputId = m.InputId, Until = m.Until, Folder = m.Folder,
-    };
-
     [Fact]
     public void SpecialEntriesSurviveSaveAndLoad()
     {
         var input = Guid.NewGuid();
         string jingles = Path.Combine(_dir, "Jingles");
-        var rows = new[]
-        {
-            Row(new MediaItem { FilePath = Path.Combine(_dir, "01.mp3"), Artist = "Ana", Title = "Canción", Duration = TimeSpan.FromSeconds(185) }),
-            Row(new MediaItem { FilePath = Path.Combine(_dir, "Sin título.mp3"), Duration = TimeSpan.FromSeconds(61) }),
-            Row(SpecialEntries.TimeAnnouncement()),
-            Row(SpecialEntries.Pause(30)),
-            Row(new MediaItem
-            {
-                EntryKind = PlaylistEntryKind.LiveInput, InputId = input, Title = "Cámara estudio",
-                FilePath = "zenvatec://entrada/" + input, Duration = TimeSpan.FromMinutes(5), Until = new TimeSpan(17, 54, 0),
-            }),
-            Row(SpecialEntries.RandomFile(jingles)),
-        };
+        var log = new LoggingService();
+        var list = new PlaylistService(new MetadataService(log), log);
+        list.AddSpecial(new MediaItem { FilePath = Path.Combine(_dir, "01.mp3"), Artist = "Ana", Title = "Canción", Duration = TimeSpan.FromSeconds(185) });
+        list.AddSpecial(new MediaItem { FilePath = Path.Combine(_dir, "Sin título.mp3"), Duration = TimeSpan.FromSeconds(61) });
+        list.AddSpecial(SpecialEntries.TimeAnnouncement());
+        list.AddSpecial(SpecialEntries.Pause(30));
+        list.AddLiveInput(input, "Cámara estudio", TimeSpan.FromMinutes(5), new TimeSpan(17, 54, 0));
+        list.AddSpecial(SpecialEntries.RandomFile(jingles));
+        var rows = list.Items.ToList();
         string path = Path.Combine(_dir, "lista.m3u8");
 
-        M3UParser.Export(rows, path);
+        list.SaveToM3U(path);
         var back = M3UParser.Parse(path);
 
         Assert.Equal(

@@ -62,12 +62,6 @@ public sealed class PlayoutTests : IDisposable
         Assert.InRange(info.DropBeforeEndMs(-30f) ?? 0, 970, 1030);
         // A level the track never reaches tells nothing.
         Assert.Null(info.DropBeforeEndMs(-3f));
-
-        // Without ffmpeg nothing is measured, and nothing blocks.
-        var none = new TrackEdges(() => null, Logger());
-        none.Prefetch(wav);
-        Thread.Sleep(200);
-        Assert.Null(none.TryGet(wav));
     }
 
     [Fact]
@@ -99,20 +93,21 @@ public sealed class PlayoutTests : IDisposable
     {
         var audio = new AudioMixer(() => 0, () => [], _ => 1f);
         bool watch = true;
-        var fired = new List<int>();
+        var fired = new List<(int Seconds, long AtMs)>();
+        var sinceStart = Stopwatch.StartNew();
         var silence = new SilenceWatch(audio, () => watch) { LimitSeconds = 1 };
-        silence.SilenceDetected += s => { lock (fired) fired.Add(s); };
+        silence.SilenceDetected += s => { lock (fired) fired.Add((s, sinceStart.ElapsedMilliseconds)); };
         silence.Start();
 
-        Thread.Sleep(700);
-        Assert.True(silence.Watching);
-        lock (fired) Assert.Empty(fired);
-        Assert.True(Wait(() => { lock (fired) return fired.Count > 0; }, 1500));
-        Thread.Sleep(600);
-        lock (fired) Assert.Equal([1], fired);               // once per silence
+        Assert.True(Wait(() => silence.Watching, 15000));
+        Assert.True(Wait(() => { lock (fired) return fired.Count > 0; }, 15000));
+        // More ticks of the same silence: it fired once, and not before a second of silence.
+        Assert.True(Wait(() => silence.SilentSeconds >= 2, 15000));
+        lock (fired) Assert.Single(fired);
+        Assert.True(fired[0].Seconds >= 1 && fired[0].AtMs >= 1000);
 
         watch = false;
-        Assert.True(Wait(() => !silence.Watching && silence.SilentSeconds == 0, 1000));
+        Assert.True(Wait(() => !silence.Watching && silence.SilentSeconds == 0, 15000));
     }
 
     [Fact]

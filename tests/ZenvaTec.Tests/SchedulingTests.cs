@@ -16,6 +16,9 @@ public sealed class SchedulingTests
     {
         var log = new LoggingService();
         var storage = new StorageService(log);
+        // A time past midnight would fall on another day: start clear of it.
+        var toMidnight = DateTime.Today.AddDays(1) - DateTime.Now;
+        if (toMidnight < TimeSpan.FromSeconds(30)) Thread.Sleep(toMidnight + TimeSpan.FromSeconds(1));
         var now = DateTime.Now;
         // The next whole second at least one second away: the scheduler's clock is DateTime.Now.
         var at = TimeSpan.FromSeconds(Math.Ceiling(now.TimeOfDay.TotalSeconds) + 1);
@@ -23,19 +26,17 @@ public sealed class SchedulingTests
         var scheduler = new SchedulerService(storage, log);
         scheduler.AddEvent(new ScheduledEvent { Name = "Noticias", TriggerTime = at, Days = allDays });
         scheduler.AddEvent(new ScheduledEvent { Name = "Otro día", TriggerTime = at, Days = allDays.Where(d => d != now.DayOfWeek).ToList() });
-        var fired = new List<string>();
-        scheduler.EventTriggered += (_, ev) => { lock (fired) fired.Add(ev.Name); };
+        var fired = new List<(string Name, DateTime At)>();
+        scheduler.EventTriggered += (_, ev) => { lock (fired) fired.Add((ev.Name, DateTime.Now)); };
 
         scheduler.Start();
         try
         {
-            var early = now.Date + at - TimeSpan.FromMilliseconds(300) - DateTime.Now;
-            if (early > TimeSpan.Zero) Thread.Sleep(early);
-            lock (fired) Assert.Empty(fired);                     // not before its time
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            while (sw.ElapsedMilliseconds < 3500) { lock (fired) if (fired.Count > 0) break; Thread.Sleep(20); }
+            while (sw.ElapsedMilliseconds < 30000) { lock (fired) if (fired.Count > 0) break; Thread.Sleep(20); }
             Thread.Sleep(1200);                                   // more ticks: the same time fires once
-            lock (fired) Assert.Equal(["Noticias"], fired);
+            lock (fired) Assert.Equal(["Noticias"], fired.Select(f => f.Name));
+            Assert.True(fired[0].At >= now.Date + at);            // not before its time
         }
         finally { scheduler.Stop(); }
 

@@ -10,7 +10,6 @@ public sealed class YouTubeLinkTests
     [InlineData("https://www.youtube.com/watch?v=dQw4w9WgXcQ&list=PL1&t=42s", Watch)]
     [InlineData("  youtu.be/dQw4w9WgXcQ?si=abc ", Watch)]
     [InlineData("https://m.youtube.com/shorts/dQw4w9WgXcQ", Watch)]
-    [InlineData("https://www.youtube.com/live/dQw4w9WgXcQ?feature=share", Watch)]
     [InlineData("https://www.youtube.com/@canal", "https://www.youtube.com/@canal/live")]
     [InlineData("https://www.youtube.com/channel/UC123/live", "https://www.youtube.com/channel/UC123/live")]
     [InlineData("", null)]

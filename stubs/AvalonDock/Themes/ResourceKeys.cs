@@ -20,20 +20,20 @@ public static class ResourceKeys
     public static readonly ComponentResourceKey ToolWindowCaptionInactiveText = Key(nameof(ToolWindowCaptionInactiveText));
     public static readonly ComponentResourceKey ToolWindowCaptionInactiveGrip = Key(nameof(ToolWindowCaptionInactiveGrip));
 
-    public static readonly ComponentResourceKey ToolWindowCaptionButtonActiveGlyph = Key(nameof(ToolWindowCaptionButtonActiveGlyph));
-    public static readonly ComponentResourceKey ToolWindowCaptionButtonActiveHoveredBackground = Key(nameof(ToolWindowCaptionButtonActiveHoveredBackground));
-    public static readonly ComponentResourceKey ToolWindowCaptionButtonActiveHoveredBorder = Key(nameof(ToolWindowCaptionButtonActiveHoveredBorder));
-    public static readonly ComponentResourceKey ToolWindowCaptionButtonActiveHoveredGlyph = Key(nameof(ToolWindowCaptionButtonActiveHoveredGlyph));
-    public static readonly ComponentResourceKey ToolWindowCaptionButtonActivePressedBackground = Key(nameof(ToolWindowCaptionButtonActivePressedBackground));
-    public static readonly ComponentResourceKey ToolWindowCaptionButtonActivePressedBorder = Key(nameof(ToolWindowCaptionButtonActivePressedBorder));
-    public static readonly ComponentResourceKey ToolWindowCaptionButtonActivePressedGlyph = Key(nameof(ToolWindowCaptionButtonActivePressedGlyph));
-    public static readonly ComponentResourceKey ToolWindowCaptionButtonInactiveGlyph = Key(nameof(ToolWindowCaptionButtonInactiveGlyph));
-    public static readonly ComponentResourceKey ToolWindowCaptionButtonInactiveHoveredBackground = Key(nameof(ToolWindowCaptionButtonInactiveHoveredBackground));
-    public static readonly ComponentResourceKey ToolWindowCaptionButtonInactiveHoveredBorder = Key(nameof(ToolWindowCaptionButtonInactiveHoveredBorder));
-    public static readonly ComponentResourceKey ToolWindowCaptionButtonInactiveHoveredGlyph = Key(nameof(ToolWindowCaptionButtonInactiveHoveredGlyph));
-    public static readonly ComponentResourceKey ToolWindowCaptionButtonInactivePressedBackground = Key(nameof(ToolWindowCaptionButtonInactivePressedBackground));
-    public static readonly ComponentResourceKey ToolWindowCaptionButtonInactivePressedBorder = Key(nameof(ToolWindowCaptionButtonInactivePressedBorder));
-    public static readonly ComponentResourceKey ToolWindowCaptionButtonInactivePressedGlyph = Key(nameof(ToolWindowCaptionButtonInactivePressedGlyph));
+    internal static readonly ComponentResourceKey ToolWindowCaptionButtonActiveGlyph = Key(nameof(ToolWindowCaptionButtonActiveGlyph));
+    internal static readonly ComponentResourceKey ToolWindowCaptionButtonActiveHoveredBackground = Key(nameof(ToolWindowCaptionButtonActiveHoveredBackground));
+    internal static readonly ComponentResourceKey ToolWindowCaptionButtonActiveHoveredBorder = Key(nameof(ToolWindowCaptionButtonActiveHoveredBorder));
+    internal static readonly ComponentResourceKey ToolWindowCaptionButtonActiveHoveredGlyph = Key(nameof(ToolWindowCaptionButtonActiveHoveredGlyph));
+    internal static readonly ComponentResourceKey ToolWindowCaptionButtonActivePressedBackground = Key(nameof(ToolWindowCaptionButtonActivePressedBackground));
+    internal static readonly ComponentResourceKey ToolWindowCaptionButtonActivePressedBorder = Key(nameof(ToolWindowCaptionButtonActivePressedBorder));
+    internal static readonly ComponentResourceKey ToolWindowCaptionButtonActivePressedGlyph = Key(nameof(ToolWindowCaptionButtonActivePressedGlyph));
+    internal static readonly ComponentResourceKey ToolWindowCaptionButtonInactiveGlyph = Key(nameof(ToolWindowCaptionButtonInactiveGlyph));
+    internal static readonly ComponentResourceKey ToolWindowCaptionButtonInactiveHoveredBackground = Key(nameof(ToolWindowCaptionButtonInactiveHoveredBackground));
+    internal static readonly ComponentResourceKey ToolWindowCaptionButtonInactiveHoveredBorder = Key(nameof(ToolWindowCaptionButtonInactiveHoveredBorder));
+    internal static readonly ComponentResourceKey ToolWindowCaptionButtonInactiveHoveredGlyph = Key(nameof(ToolWindowCaptionButtonInactiveHoveredGlyph));
+    internal static readonly ComponentResourceKey ToolWindowCaptionButtonInactivePressedBackground = Key(nameof(ToolWindowCaptionButtonInactivePressedBackground));
+    internal static readonly ComponentResourceKey ToolWindowCaptionButtonInactivePressedBorder = Key(nameof(ToolWindowCaptionButtonInactivePressedBorder));
+    internal static readonly ComponentResourceKey ToolWindowCaptionButtonInactivePressedGlyph = Key(nameof(ToolWindowCaptionButtonInactivePressedGlyph));
 
     public static readonly ComponentResourceKey ToolWindowTabSelectedActiveBackground = Key(nameof(ToolWindowTabSelectedActiveBackground));
     public static readonly ComponentResourceKey ToolWindowTabSelectedActiveText = Key(nameof(ToolWindowTabSelectedActiveText));
