@@ -30,6 +30,14 @@ public sealed class VoiceAnnouncementTests : IDisposable
     }
 
     [Fact]
+    public void TimeVoices_ShipBesideTheProgramForEveryHourAndMinute()
+    {
+        Assert.Equal((24, 59), TimeAnnouncer.Coverage(TimeAnnouncer.BundledFolder));
+        Assert.Equal(["hora 0.mp3", "min 7.mp3"],
+            TimeAnnouncer.FilesFor(TimeAnnouncer.BundledFolder, new DateTime(2026, 1, 1, 0, 7, 0)).Select(f => Path.GetFileName(f)));
+    }
+
+    [Fact]
     public void Pisador_DucksTheMusic_HoldsAfterRelease_ThenComesBack()
     {
         var mix = new AudioMixer(() => 0, () => [], _ => 1f);

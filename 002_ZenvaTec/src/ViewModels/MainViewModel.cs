@@ -48,7 +48,7 @@ public partial class MainViewModel : ViewModelBase
     private LoudnessCache? _loudCache;
     private LoudnessScanner? _loudScanner;
     private DispatcherTimer? _loudTimer;
-    private LoudnessScanner.Job[]? _loudPlan;
+    private LoudnessScanner.Job[] _loudPlan = Array.Empty<LoudnessScanner.Job>();
     private int _loudShownVersion;
     private double _appliedGainDb;
     private string? _appliedGainPath;
