@@ -57,4 +57,22 @@ public class TimedAudioQueueTests
         Assert.True(q.Read(dest, 5_000_000));
         Assert.Equal(0.7f, dest[0]);
     }
+
+    [Fact]
+    public void LongPlaybackInBlocksOfFractionalMicrosecondsStaysInStep()
+    {
+        // 1,024 frames are 21,333.3 µs. Forty minutes of them, read as they were queued, must
+        // not drift past the 30 ms tolerance and lose audio.
+        static long At(long frames) => frames * 1_000_000 / TimedAudioQueue.SampleRate;
+        var q = new TimedAudioQueue(() => 0);
+        float[][] blocks = [Block(1024, 0.25f), Block(1024, 0.5f)];
+        var dest = new float[1024 * 2];
+        q.Enqueue(0, blocks[0]);
+        for (int i = 1; i < 112_500; i++)
+        {
+            q.Enqueue(At(i * 1024L), blocks[i % 2]);
+            Assert.True(q.Read(dest, At((i - 1) * 1024L)));
+            Assert.Equal(blocks[(i - 1) % 2][0], dest[0]);
+        }
+    }
 }

@@ -129,7 +129,8 @@ public sealed class TimedAudioQueue
     {
         _readPos = (_readPos + floats) % _ring.Length;
         _count -= floats;
-        _headPtsUs += FramesToUs(floats / Channels);
+        // Taken back from the queue's end, so rounding in each step does not accumulate.
+        if (floats > 0) _headPtsUs = _tailPtsUs - FramesToUs(_count / Channels);
     }
 
     public void Pause()
