@@ -89,4 +89,16 @@ public sealed class AlphaClipTests : IDisposable
         WaitFor(() => plain.SourceSize == (96, 64) && plain.TryCopyFrame(target), "cuadro NV12 de VLC a 96x64");
         WaitFor(() => rgb.SourceSize == (120, 90) && rgb.TryCopyFrame(target), "cuadro BGRA de VLC a 120x90");
     }
+
+    [Fact]
+    public void AOneShotClipEndsAgainWhenStartedAfterItsEnd()
+    {
+        using var engine = new MixEngine(Format) { FfmpegPath = "ffmpeg" };
+        var clip = Assert.IsType<AlphaClipSource>(engine.AddInput(new InputDefinition { Kind = InputKind.Video, Name = "uno", Source = AlphaMov(), UseAlpha = true, Loop = false }));
+        WaitFor(() => clip.State == InputState.Ended, "fin de la primera pasada");
+        // The second pass plays from memory and ends as well.
+        clip.Start();
+        Assert.Equal(InputState.Live, clip.State);
+        WaitFor(() => clip.State == InputState.Ended, "fin de la pasada desde la memoria");
+    }
 }

@@ -165,8 +165,9 @@ public sealed class AlphaClip : IDisposable
             {
                 if (_preload && havePreload)
                 {
-                    // Already decoded: it plays from memory, looping forever. Reading the count does not block for long.
+                    // Already decoded: it plays from memory, looping only when the clip loops. Reading the count does not block for long.
                     int count; lock (_sync) count = _frames.Count;
+                    if (count <= 1 && !_loop) { Pace(); break; }
                     // With one frame or none there is nothing to animate: the frame stays
                     // published and the loop only rechecks _running every 200 ms.
                     if (count <= 1) { Thread.Sleep(200); continue; }
@@ -183,6 +184,7 @@ public sealed class AlphaClip : IDisposable
                         }
                         Pace();
                     }
+                    if (!_loop) break;
                     continue;
                 }
 
