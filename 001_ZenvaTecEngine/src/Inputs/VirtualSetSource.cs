@@ -109,7 +109,18 @@ public sealed class VirtualSetSource : InputSource
                     foreach (var layer in layers) layer.Fixed?.Dispose();
                     return;
                 }
-                layers.Add(new Layer(def, def.ToLayout(), LoadFixed(config, def, maxZoom, notes), LoadUv(config, def, notes)));
+                InputSource? fixedLayer = null;
+                try
+                {
+                    fixedLayer = LoadFixed(config, def, maxZoom, notes);
+                    layers.Add(new Layer(def, def.ToLayout(), fixedLayer, LoadUv(config, def, notes)));
+                }
+                catch
+                {
+                    fixedLayer?.Dispose();
+                    foreach (var layer in layers) layer.Fixed?.Dispose();
+                    throw;
+                }
             }
             built = new Built(config, [.. layers], notes);
 
