@@ -229,8 +229,9 @@ public sealed partial class VlcInputSource : InputSource
         {
             // Clears _tail only if it still holds this tail, so a tail installed meanwhile by
             // another cut is not dropped.
-            lock (_xfSync) { if (ReferenceEquals(_tail, tail)) _tail = null; }
-            RetireTail(tail);
+            bool mine;
+            lock (_xfSync) { mine = ReferenceEquals(_tail, tail); if (mine) _tail = null; }
+            if (mine) RetireTail(tail);
         }
 
         return hadFront || hadTail;
