@@ -39,7 +39,7 @@ internal sealed class GpuSource : IFrameUploader, IDisposable
         // is not uploaded twice.
         if (sequence == _sequence && IsNv12 && width == Width && height == Height)
             return;
-        if (!IsNv12 || _isShared || width != Width || height != Height)
+        if (!IsNv12 || _isShared || width != Width || height != Height || _y is null)
             Allocate(nv12: true, width, height);
         // Chroma is half size, rounded up: 1921x1081 gives 961x541 texels. At two bytes per R8G8
         // texel that is 1922 bytes per row.
