@@ -12,7 +12,7 @@ public class Nv12ConverterTests
     // Fewer rows take the fused row (ScaleRowAvx2); more rows the buffered ones (HorizontalAvx2, ChromaAvx2, ColorAvx2).
     [Theory]
     [InlineData(200, 120, 150, 90, "1F98F3DA04F5154489FD670183C394A8D8E4A6CB8B56CB80060EB3EF65CC1794")]
-    [InlineData(64, 36, 150, 84, "AFDF6B7AAC792F79E4E9B4A36A3621A722867DBF435D70D27970A35011605F43")]
+    [InlineData(64, 36, 150, 84, "2A795FDAF5EAC9F07349AC2C89E405CAE220B82D7F5DDCF3E235DDF99CE3FFEF")]
     public unsafe void ScalingGivesTheSameBytesOnEveryRowPath(int srcW, int srcH, int destW, int destH, string sha256)
     {
         // Luma and chroma over the whole 0..255 range, so the colour clamps are reached too.

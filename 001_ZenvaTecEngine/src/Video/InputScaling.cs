@@ -152,7 +152,7 @@ public sealed unsafe partial class Nv12Converter {
             if (i0 >= srcW - 1) { i0 = Math.Max(0, srcW - 2); wx = srcW > 1 ? 256 : 0; }
             // Byte offset of the interleaved UV pair nearest the sample: round with wx >> 7,
             // halve, then double for U and V. For example, i0 = 5 and wx = 200 give 6.
-            _xi[x] = i0; _xf[x] = wx; _xc[x] = (i0 + (wx >> 7) >> 1) * 2;
+            _xi[x] = i0; _xf[x] = wx; _xc[x] = (Math.Min(i0 + (wx >> 7), srcW - 1) >> 1) * 2;
         }
         // The matrix is chosen from the source height alone. The values are in 10-bit fixed point,
         // like Cy.
