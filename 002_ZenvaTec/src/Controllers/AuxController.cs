@@ -166,10 +166,14 @@ public sealed class AuxController : Controller
             {
                 // On an empty AUX a dropped playlist is opened as its list; otherwise only its
                 // file entries are appended, and streams and other entry kinds are left out.
-                if (aux.Items.Count == 0) Vm.Aux.OpenPlaylist(aux.Player, path);
-                else
-                    files.AddRange(ZenvaTec.Helpers.M3UParser.Parse(path)
-                        .Where(m => m.EntryKind == PlaylistEntryKind.File).Select(m => m.FilePath));
+                try
+                {
+                    if (aux.Items.Count == 0) Vm.Aux.OpenPlaylist(aux.Player, path);
+                    else
+                        files.AddRange(ZenvaTec.Helpers.M3UParser.Parse(path)
+                            .Where(m => m.EntryKind == PlaylistEntryKind.File).Select(m => m.FilePath));
+                }
+                catch (System.Exception ex) { Vm.Logger.Error("No se pudo abrir la playlist soltada", ex); }
             }
             else if (System.IO.File.Exists(path) && ZenvaTec.Helpers.MediaTypeDetector.IsSupportedMedia(path))
             {
