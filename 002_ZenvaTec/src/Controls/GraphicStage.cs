@@ -74,7 +74,12 @@ public sealed class GraphicStage : Border
         for (int i = 0; i < 4; i++)
         {
             // The Tag carries the corner index, which OnDown reads back as the drag mode.
-            _handles[i] = new Rectangle { Tag = i, Cursor = i < 2 ? Cursors.SizeNWSE : Cursors.SizeNESW };
+            _handles[i] = new Rectangle
+            {
+                Tag = i, Cursor = i < 2 ? Cursors.SizeNWSE : Cursors.SizeNESW,
+                Stroke = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources["Blue"],
+                Fill = System.Windows.Media.Brushes.White
+            };
             if (i is 1 or 2) _handles[i].Cursor = Cursors.SizeNESW;
             _world.Children.Add(_handles[i]);
         }
