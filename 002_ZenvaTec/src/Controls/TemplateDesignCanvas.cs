@@ -573,7 +573,7 @@ public sealed class TemplateDesignCanvas : Border
     {
         el.Opacity = 0;
         el.BeginAnimation(UIElement.OpacityProperty,
-            new DoubleAnimation(0, to, length) { BeginTime = begin, FillBehavior = FillBehavior.Stop });
+            new DoubleAnimation(0, to, length) { BeginTime = begin });
     }
 
     private static void Wipe(UIElement el, TimeSpan begin, Duration length)
@@ -764,9 +764,9 @@ public sealed class TemplateDesignCanvas : Border
         // put. This runs after snapping, so it can pull an edge back off its line.
         if (right - left < MinSide) { if (west) left = right - MinSide; else right = left + MinSide; }
         if (bottom - top < MinSide) { if (north) top = bottom - MinSide; else bottom = top + MinSide; }
-        // This runs only for corner handles. The Height check keeps the aspect division away from
+        // This runs only for corner handles. The size checks keep the aspect divisions away from
         // zero.
-        if (proportional && (west || east) && (north || south) && s.Height > 0)
+        if (proportional && (west || east) && (north || south) && s.Height > 0 && s.Width > 0)
         {
             var aspect = s.Width / s.Height;
             var w = right - left;
