@@ -25,9 +25,13 @@ public partial class MessageDialog : Window
             _ => MessageBoxResult.Cancel
         };
 
-        // Closing here doesn't set Result. Unless a button's Click also runs, Enter yields the
-        // preset value above.
-        PreviewKeyDown += (_, e) => { if (e.Key == Key.Enter) Close(); };
+        // Enter is left to the default button, whose Click sets Result. With no default button,
+        // closing here yields the preset value above.
+        PreviewKeyDown += (_, e) =>
+        {
+            if (e.Key == Key.Enter && !ButtonsPanel.Children.OfType<System.Windows.Controls.Button>().Any(b => b.IsDefault))
+                Close();
+        };
 
         switch (buttons)
         {
