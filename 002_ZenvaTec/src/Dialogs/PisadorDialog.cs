@@ -16,6 +16,7 @@ namespace ZenvaTec.Dialogs
         private readonly bool _duckWasOn;
 
         private bool _tried;
+        private bool _closed;
 
         // Lo que había al entrar: se usa si se cierra sin "Listo".
         private readonly (int Db, int Attack, int Hold, int Release, int Threshold) _original;
@@ -120,6 +121,8 @@ namespace ZenvaTec.Dialogs
             _tried = true;
             _duck(true);
             await System.Threading.Tasks.Task.Delay(3000);
+            if (_closed)
+                return;
             _duck(false);
             await System.Threading.Tasks.Task.Delay(
                 Math.Min(6000, (int)(SldHold.Value + SldRelease.Value) + 300));
@@ -135,6 +138,7 @@ namespace ZenvaTec.Dialogs
         {
             // Si había probado, que el pisado vuelva a estar como estaba; y si
             // se cierra sin "Listo", que vuelvan los números de antes.
+            _closed = true;
             if (_tried)
                 _duck(_duckWasOn);
             // Covers both false and null, so closing with the window's X also restores the entry
