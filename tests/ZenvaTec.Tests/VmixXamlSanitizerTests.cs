@@ -38,6 +38,11 @@ public sealed class VmixXamlSanitizerTests : IDisposable
                                Width="{Binding ActualWidth, Converter={StaticResource Rev}}"/>
             <Image x:Name="Foto" Source="falta.png"/>
             <Image Source="logo.png"/>
+            <TextBlock x:Name="Nombre">
+                Hola <Bold>mundo</Bold>
+                <LineBreak/>
+                segunda línea
+            </TextBlock>
             """,
             """
             <Storyboard x:Key="TransitionIn"/>
@@ -62,7 +67,8 @@ public sealed class VmixXamlSanitizerTests : IDisposable
         Assert.Equal(["Fuente Rara"], info.Fonts);
         Assert.Equal(("TransitionIn", "TransitionOut"), (info.InStoryboard, info.OutStoryboard));
         Assert.Equal(["Brillo"], info.LoopStoryboards);
-        Assert.Equal([("Titular", "Text", "Último momento"), ("Foto", "Image", "")],
+        // Inline text keeps the space before the bold word, not those around the line break.
+        Assert.Equal([("Titular", "Text", "Último momento"), ("Foto", "Image", ""), ("Nombre", "Text", "Hola mundo\nsegunda línea")],
             info.Fields.Select(f => (f.Key, f.Kind, f.Default)));
     }
 

@@ -32,8 +32,9 @@ public static class VmixTitleFields
             {
                 var value = (string?)el.Attribute("Text");
                 if (value is not null && IsMarkup(value)) continue; // llave de asignación, no un valor
-                // Without a Text attribute, the default comes from the inline content.
-                value ??= Inlines(el);
+                // Without a Text attribute, the default comes from the inline content; as in XAML,
+                // the spaces around a LineBreak go.
+                value ??= System.Text.RegularExpressions.Regex.Replace(Inlines(el), " *\n *", "\n").Trim(' ');
                 // Both "Wrap" and "WrapWithOverflow" count as wrapping.
                 var wraps = TextTypes.Contains(local) && ((string?)el.Attribute("TextWrapping"))?.StartsWith("Wrap", StringComparison.Ordinal) == true;
                 info.Fields.Add(new TemplateField { Key = name, Label = name, Default = value, Kind = "Text",
@@ -61,8 +62,8 @@ public static class VmixTitleFields
         {
             switch (n)
             {
-                // Text nodes are trimmed, so "Hola <Bold>mundo</Bold>" yields "Holamundo".
-                case XText t: s.Append(t.Value.Trim()); break;
+                // Whitespace runs in text nodes collapse to one space, so "Hola <Bold>mundo</Bold>" yields "Hola mundo".
+                case XText t: s.Append(System.Text.RegularExpressions.Regex.Replace(t.Value, @"\s+", " ")); break;
                 case XElement c:
                     if (c.Name.LocalName == "LineBreak") { s.Append('\n'); break; }
                     // A Run's Text attribute takes priority over its content.
