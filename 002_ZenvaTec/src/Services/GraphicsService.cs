@@ -44,6 +44,8 @@ public partial class GraphicsService
     /// A self-rescheduling 600 ms heartbeat that exists only while a vMix title moves or exits.
     /// </summary>
     private DispatcherTimer? _xamlBurn;
+    /// <summary>The latest showing of each moving lower third, keyed by its tag.</summary>
+    private readonly Dictionary<string, object> _animatedBannerShows = new();
 
     /// <summary>Fits the image's natural size into the requested width/height, keeping its
     /// proportions; a single given edge sets the scale on its own.</summary>
@@ -98,10 +100,12 @@ public partial class GraphicsService
             banner.Opacity, loop: true, onComplete: () =>
                 Application.Current?.Dispatcher.BeginInvoke(() => banner.IsActive = false));
         banner.IsActive = true;
+        var show = new object();
+        _animatedBannerShows[$"banner_{banner.Id}"] = show;
         if (banner.DurationSec > 0)
         {
             var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(banner.DurationSec) };
-            timer.Tick += (_, _) => { timer.Stop(); if (banner.IsActive) HideBanner(banner); };
+            timer.Tick += (_, _) => { timer.Stop(); if (banner.IsActive && _animatedBannerShows.TryGetValue($"banner_{banner.Id}", out var cur) && ReferenceEquals(cur, show)) HideBanner(banner); };
             timer.Start();
         }
         _logger.Info($"Banner animado mostrado: {banner.Name}");
@@ -154,7 +158,7 @@ public partial class GraphicsService
             if (banner.DurationSec > 0)
             {
                 var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(banner.DurationSec) };
-                timer.Tick += (_, _) => { timer.Stop(); HideBanner(banner); };
+                timer.Tick += (_, _) => { timer.Stop(); if (_activeElements.TryGetValue($"banner_{banner.Id}".GetHashCode(), out var current) && ReferenceEquals(current, img)) HideBanner(banner); };
                 timer.Start();
             }
             _logger.Info($"Banner mostrado: {banner.Name}");
@@ -176,7 +180,7 @@ public partial class GraphicsService
             {
                 _canvas?.Children.Remove(element);
                 Changed(false);
-                _activeElements.Remove(key);
+                if (_activeElements.TryGetValue(key, out var current) && ReferenceEquals(current, element)) _activeElements.Remove(key);
             };
             element.BeginAnimation(UIElement.OpacityProperty, fadeOut);
             Changed(true);
@@ -379,7 +383,7 @@ public partial class GraphicsService
             {
                 _canvas?.Children.Remove(element);
                 Changed(false);
-                _activeElements.Remove(key);
+                if (_activeElements.TryGetValue(key, out var current) && ReferenceEquals(current, element)) _activeElements.Remove(key);
             };
             element.BeginAnimation(UIElement.OpacityProperty, fadeOut);
             Changed(true);
@@ -463,7 +467,7 @@ public partial class GraphicsService
             {
                 _canvas?.Children.Remove(element);
                 Changed(false);
-                _activeElements.Remove(key);
+                if (_activeElements.TryGetValue(key, out var current) && ReferenceEquals(current, element)) _activeElements.Remove(key);
             };
             element.BeginAnimation(UIElement.OpacityProperty, fadeOut);
             Changed(true);
@@ -1132,7 +1136,7 @@ public partial class GraphicsService
                 {
                     anim.Completed += (_, _) =>
                     {
-                        HideTicker(ticker);
+                        if (_activeElements.TryGetValue($"ticker_{ticker.Id}".GetHashCode(), out var current) && ReferenceEquals(current, border)) HideTicker(ticker);
                     };
                 }
                 transform.BeginAnimation(TranslateTransform.XProperty, anim);
@@ -1141,7 +1145,7 @@ public partial class GraphicsService
             if (ticker.DurationSec > 0)
             {
                 var off = new DispatcherTimer { Interval = TimeSpan.FromSeconds(ticker.DurationSec) };
-                off.Tick += (_, _) => { off.Stop(); if (ticker.IsActive) HideTicker(ticker); };
+                off.Tick += (_, _) => { off.Stop(); if (ticker.IsActive && _activeElements.TryGetValue($"ticker_{ticker.Id}".GetHashCode(), out var current) && ReferenceEquals(current, border)) HideTicker(ticker); };
                 off.Start();
             }
             _logger.Info($"Ticker mostrado: {ticker.Name}");
