@@ -87,6 +87,7 @@ public sealed partial class PassthroughSource : IDisposable
                 return;
             }
 
+            if (!_wanted) return;
             var process = new Process
             {
                 StartInfo = new ProcessStartInfo
@@ -106,6 +107,12 @@ public sealed partial class PassthroughSource : IDisposable
             process.Start();
             process.BeginErrorReadLine();
             _process = process;
+            if (!_wanted)
+            {
+                _process = null;
+                try { process.Kill(true); } catch { }
+                return;
+            }
             Problem = null;
             _logger.Info($"{_label}: retransmite «{_input.Name}» tal cual ({Codecs}), sin codificar");
             Changed?.Invoke();
