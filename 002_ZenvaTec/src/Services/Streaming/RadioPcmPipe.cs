@@ -56,7 +56,7 @@ namespace ZenvaTec.Services.Streaming
             // count is in floats, so 9600 floats make 38400 bytes, exactly one chunk.
             int bytes = count * sizeof(float), src = offset * sizeof(float);
             lock (_lock)
-                while (bytes > 0)
+                while (!_closed && bytes > 0)
                 {
                     int cut = Math.Min(bytes, ChunkBytes - _filled);
                     Buffer.BlockCopy(buffer, src, _chunk, _filled, cut);
@@ -91,7 +91,7 @@ namespace ZenvaTec.Services.Streaming
             // that no longer accepts items.
             _closed = true;
             _tap.Mixed -= OnMixed;
-            _queue.CompleteAdding();
+            lock (_lock) _queue.CompleteAdding();
             // Disposing the pipe also ends a pending connection wait or write in WriterLoop, whose
             // exception is caught there.
             try { _pipe.Dispose(); } catch { }
