@@ -493,6 +493,7 @@ public partial class MainViewModel : ViewModelBase
     {
         if (string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath)) return;
         _pendingScheduledEvent = null;
+        _playGeneration++;
         // The list item goes back to InQueue so that only the preview shows as playing.
         if (_currentItem != null && PlaylistItems.Contains(_currentItem)
             && _currentItem.Status == PlaylistItemStatus.Playing)
@@ -528,6 +529,7 @@ public partial class MainViewModel : ViewModelBase
     public void Stop()
     {
         _pendingScheduledEvent = null;
+        _playGeneration++;
         StopLiveTimer();
         CancelPendingNowPlaying();
         Playback.Stop();
@@ -793,9 +795,9 @@ public partial class MainViewModel : ViewModelBase
         {
             _fadingToNext = false;
         }
-        // _playGeneration is bumped by every Play of a list item. If the operator started
-        // something else during the two-second fade, the generations differ and the fade must not
-        // skip past the new item.
+        // _playGeneration is bumped by every Play of a list item, every preview and every Stop.
+        // If the operator started or stopped something during the two-second fade, the
+        // generations differ and the fade must not skip past it.
         if (generation == _playGeneration)
             PlayNext();
     }
