@@ -591,7 +591,8 @@ namespace ZenvaTec.ViewModels
             {
                 var isNext = it == next || (it.Status == PlaylistItemStatus.Next && it == next);
                 if (isNext && (it.Status == PlaylistItemStatus.Played ||
-                               it.Status == PlaylistItemStatus.InQueue))
+                               it.Status == PlaylistItemStatus.InQueue ||
+                               it.Status == PlaylistItemStatus.Next))
                     it.Status = PlaylistItemStatus.Next;
                 else if (it == _currentItem)
                     continue;
