@@ -274,7 +274,7 @@ public sealed class PadsViewModel : ViewModelBase
     {
         // Loading starts 1.5 s after construction and goes one pad at a time, in page order.
         await Task.Delay(1500);
-        foreach (var pad in _pageViews.SelectMany(p => p).Where(p => p.HasFile))
+        foreach (var pad in _pageViews.SelectMany(p => p).Where(p => p.HasFile).ToList())
             await LoadAsync(pad);
     }
 
