@@ -92,6 +92,12 @@ public partial class FileBrowserPanel : UserControl
 
     private void Tree_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
+        // Only a double-click on the selected item itself counts; scroll bar, empty space or another
+        // item's expander is ignored.
+        if (e is not null
+            && (e.OriginalSource is not DependencyObject source
+                || !ReferenceEquals(VisualTree.FindAncestor<TreeViewItem>(source)?.DataContext, _selected)))
+            return;
         // Folders are ignored here; a double-click on one only toggles its expansion.
         if (_selected is { IsDirectory: false } node && Vm is { } vm)
         {
@@ -127,7 +133,7 @@ public partial class FileBrowserPanel : UserControl
     }
 
     /// <summary>
-    /// The double-click handler never reads its event args.
+    /// With null event args the double-click handler skips the check of what was clicked.
     /// </summary>
     private void Add_Click(object sender, RoutedEventArgs e) => Tree_MouseDoubleClick(sender, null!);
 
