@@ -132,8 +132,8 @@ public partial class YouTubeInputPanel : UserControl
         try
         {
             var info = await YouTubeService.DetectAsync(url, token);
-            Show(info, quality);
             _detectedFor = url;
+            Show(info, quality);
             return true;
         }
         catch (OperationCanceledException) { return false; }
@@ -184,7 +184,7 @@ public partial class YouTubeInputPanel : UserControl
         // The live stream belongs to a channel: offer to follow it live (plan §4.9).
         ChkFollow.Visibility = info.IsLive && info.ChannelLiveUrl != null ? Visibility.Visible : Visibility.Collapsed;
         // Following is on only when the pasted link was already the channel's live link.
-        ChkFollow.IsChecked = YouTubeLink.IsChannelLive(info.Url);
+        ChkFollow.IsChecked = _detectedFor != null && YouTubeLink.IsChannelLive(_detectedFor);
 
         ChkYtLoop.Visibility = info.IsLive ? Visibility.Collapsed : Visibility.Visible;
 
