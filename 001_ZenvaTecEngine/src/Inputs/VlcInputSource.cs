@@ -84,7 +84,7 @@ public sealed partial class VlcInputSource : InputSource
         CutTail();
 
         var p = _slot;       // el reproductor que se jubila: su mezcla, su bolsa y su reloj
-        TimedAudioQueue spare_q;
+        TimedAudioQueue spare;
         lock (_videoSync)
         {
             // Under the video lock, the retiring player keeps the current pool and the source's
@@ -103,9 +103,9 @@ public sealed partial class VlcInputSource : InputSource
         p.Media = _media;
         // Two queues alternate: the new player gets the spare one, flushed of old audio, and the
         // retiring player's queue becomes the next spare.
-        spare_q = _spareQueue ?? (_spareQueue = new TimedAudioQueue(ClockUs, 4));
-        spare_q.Flush();
-        CreatePlayer(spare_q);
+        spare = _spareQueue ?? (_spareQueue = new TimedAudioQueue(ClockUs, 4));
+        spare.Flush();
+        CreatePlayer(spare);
         PresetGain(trackGain);
         lock (_xfSync)
         {
@@ -116,7 +116,7 @@ public sealed partial class VlcInputSource : InputSource
             // -1 leaves the start of the cut for ReadAudio to set on the first block of new audio.
             _xfStartUs = -1;
             _xfFadingIn = _fadeInMs > 0;
-            Audio = spare_q;
+            Audio = spare;
         }
         _media = media;
         ResetWatch();
