@@ -162,7 +162,7 @@ public sealed partial class VlcInputSource : InputSource
         int n = dest.Length;
         // n counts interleaved stereo floats, so n / 2 frames at 48 kHz. Example: 1920 floats give
         // 960 frames, which is 20 000 µs.
-        long blockUs = n / 2 * 1_000_000L / 48000;
+        long blockUs = n / 2 * 1_000_000L / TimedAudioQueue.SampleRate;
 
         bool hadFront = front.Read(dest, playheadUs);
 
@@ -1154,8 +1154,8 @@ public sealed partial class VlcInputSource : InputSource
         p.Flush = new MediaPlayer.LibVLCAudioFlushCb((_, _) => { if (!p.Abandoned && !p.Dead) p.Queue.Flush(); });
         p.Drain = new MediaPlayer.LibVLCAudioDrainCb(_ => { });
 
-        // 48 kHz stereo is what the 48 samples per ms in SetTrackGain and the 48000 in ReadAudio
-        // assume.
+        // 48 kHz stereo is what the 48 samples per ms in SetTrackGain and the
+        // TimedAudioQueue.SampleRate in ReadAudio assume.
         mp.SetAudioFormat("S16N", 48000, 2);
         mp.SetAudioCallbacks(p.Play, p.Pause, p.Resume, p.Flush, p.Drain);
 
