@@ -143,10 +143,9 @@ public sealed class MixEngine : IDisposable
         try
         {
             // Se lee en un cuadro de 3840×2160.
-            var image = ImageLoader.LoadImage(definition.Source, 3840, 2160, out bool precise);
-            // An image that was not loaded precisely is freed here, and the input falls back to
-            // VLC.
-            if (image is not null && !precise) { image.Dispose(); return null; }
+            var image = ImageLoader.LoadImage(definition.Source, 3840, 2160, out bool hasAlpha);
+            // An image without alpha is freed here, and the input falls back to VLC.
+            if (image is not null && !hasAlpha) { image.Dispose(); return null; }
             return image;
         }
         catch (Exception ex)

@@ -181,10 +181,10 @@ public sealed class VirtualSetSource : InputSource
         int w = (int)Math.Clamp(Math.Ceiling(Format.Width  * Math.Abs(def.ZoomX) * maxZoom), 16, 3840);
         int h = (int)Math.Clamp(Math.Ceiling(Format.Height * Math.Abs(def.ZoomY) * maxZoom), 16, 2160);
 
-        var img = _loader.LoadImage(path, w, h, out bool linear);
+        var img = _loader.LoadImage(path, w, h, out bool hasAlpha);
         if (img is null) { notes.Add($"no se pudo leer {def.File}"); return null; }
 
-        return new StillImageSource(img, linear, Name + " · " + def.Name, Format, ClockUs);
+        return new StillImageSource(img, hasAlpha, Name + " · " + def.Name, Format, ClockUs);
     }
 
     /// <summary>
