@@ -156,7 +156,7 @@ public sealed class AudioMixer : ISampleProvider, IPcmTap, IDisposable
             input.MixMinus?.Send(mix);
 
         float gain = MasterMuted ? 0f : MasterGain;
-        float prevL = 0f, prevR = 0f;
+        float peakL = 0f, peakR = 0f;
         // ms is the master after gain and clipping. os is the program before gain, so the program
         // meter still moves with the master muted or the fader down. The program meter gets no
         // peaks.
@@ -177,12 +177,12 @@ public sealed class AudioMixer : ISampleProvider, IPcmTap, IDisposable
                 l = -l;
             if (r < 0f)
                 r = -r;
-            if (l > prevL)
-                prevL = l;
-            if (r > prevR)
-                prevR = r;
+            if (l > peakL)
+                peakL = l;
+            if (r > peakR)
+                peakR = r;
         }
-        _master.Add(prevL, prevR, msL, msR, count / 2);
+        _master.Add(peakL, peakR, msL, msR, count / 2);
         _program.Add(0f, 0f, osL, osR, count / 2);
         // Listeners get the master after gain and clipping, in the same buffer the card plays.
         Mixed?.Invoke(buffer, offset, count);
