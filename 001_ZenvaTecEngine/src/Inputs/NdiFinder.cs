@@ -88,7 +88,7 @@ public sealed class NdiFinder : IDisposable
 
                 // Names are deduplicated and sorted before the comparison, so Changed fires only
                 // when the visible list really changes.
-                string[] current = [.. NdiRuntime.CurrentSources(finder).Select(s => s.Item1).Distinct().OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase)];
+                string[] current = [.. NdiRuntime.CurrentSources(finder).Select(s => s.Name).Distinct().OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase)];
                 if (!current.SequenceEqual(last))
                 {
                     last = current;

@@ -70,7 +70,7 @@ internal sealed class CpuScenePainter : IDisposable
         else
         {
             // Alpha clips copy into a frame at their clip size; everything else at its format size.
-            (int fw, int fh) = source is AlphaClipSource { ClipSize.Item1: > 0 } clip
+            (int fw, int fh) = source is AlphaClipSource { ClipSize.Width: > 0 } clip
                 ? clip.ClipSize : (source.Format.Width, source.Format.Height);
             // The copy frame is shared by all non-still sources. It is reallocated only when the
             // needed size changes.
