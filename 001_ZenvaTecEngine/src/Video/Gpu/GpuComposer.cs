@@ -460,24 +460,24 @@ sealed class GpuComposer : IComposer
         }
 
         float radians = (float)(layout.Rotation * Math.PI / 180.0);
-        float vertical = (float)ratio;
+        float programAspect = (float)ratio;
         // Blending is used only below full opacity; at opacity 1 the pixels are replaced.
         GpuDevice.Blend blend = opacity < 1 ? GpuDevice.Blend.Alpha : GpuDevice.Blend.Opaque;
         if (source.IsNv12)
         {
             _gpu.Draw(GpuDevice.Shader.Nv12, blend, at, crop, source.View0, source.View1,
-                opacity, matrix, default, radians, vertical);
+                opacity, matrix, default, radians, programAspect);
         }
         else if (input.HasAlpha)
         {
             // Inputs with alpha always use premultiplied blending, whatever the opacity.
             _gpu.Draw(GpuDevice.Shader.ImageAlpha, GpuDevice.Blend.Premultiplied, at, crop, source.View0, null,
-                opacity, default, default, radians, vertical);
+                opacity, default, default, radians, programAspect);
         }
         else
         {
             _gpu.Draw(GpuDevice.Shader.Image, blend, at, crop, source.View0, null,
-                opacity, default, default, radians, vertical);
+                opacity, default, default, radians, programAspect);
         }
     }
 
