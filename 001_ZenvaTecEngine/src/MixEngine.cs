@@ -78,9 +78,9 @@ public sealed class MixEngine : IDisposable
         try
         {
             // The cache path follows the process bitness, under libvlc next to the application.
-            string device = Environment.Is64BitProcess ? "win-x64" : "win-x86";
+            string platform = Environment.Is64BitProcess ? "win-x64" : "win-x86";
             string plugins = System.IO.Path.Combine(
-                AppContext.BaseDirectory, "libvlc", device, "plugins", "plugins.dat");
+                AppContext.BaseDirectory, "libvlc", platform, "plugins", "plugins.dat");
             if (!System.IO.File.Exists(plugins))
             {
                 options.Add("--reset-plugins-cache");
