@@ -1244,11 +1244,10 @@ public partial class GraphicsService
                     text.Text = Format(left > TimeSpan.Zero ? left : TimeSpan.Zero);
                 }
             }
-            var updateTextAction = UpdateOverlay;
-            updateTextAction();
+            UpdateOverlay();
 
             var t = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-            t.Tick += (_, _) => { updateTextAction(); Changed(false); };
+            t.Tick += (_, _) => { UpdateOverlay(); Changed(false); };
             t.Start();
             // Keyed by the raw Id, unlike the element map.
             _activeTimers[timer.Id] = t;
