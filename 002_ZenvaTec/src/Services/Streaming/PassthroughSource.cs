@@ -80,10 +80,10 @@ public sealed partial class PassthroughSource : IDisposable
 
             // A codec mismatch is not retried: Blocked stays set, because another attempt would
             // read the same codec.
-            var codigo = Incompatible(codecs.Value.video);
-            if (codigo is not null)
+            var refusal = Incompatible(codecs.Value.video);
+            if (refusal is not null)
             {
-                Fail(codigo, false);
+                Fail(refusal, false);
                 return;
             }
 
