@@ -142,7 +142,7 @@ public class PlaylistService
     }
 
     /// <summary>
-    /// Entrada en vivo (CAPĂŤTULO 29): una fila especial, no un archivo. Suena
+    /// Entrada en vivo: una fila especial, no un archivo. Suena
     /// mientras la agenda del router la deja al aire, y la duración es un puntero a
     /// la ventana real en curso.
     /// </summary>
@@ -241,7 +241,7 @@ public class PlaylistService
         if (Items.Contains(item)) Items.Remove(item);
     }
 
-    /// <summary>Quita varios ítems en un único recálculo y un único aviso (plan, CAPĂŤTULO 20).</summary>
+    /// <summary>Quita varios ítems en un único recálculo y un único aviso.</summary>
     public void RemoveMany(IEnumerable<PlaylistItem> items)
     {
         using (BeginBulk())
@@ -272,7 +272,7 @@ public class PlaylistService
     }
 
     /// <summary>
-    /// Modo «Al aire» (CAPĂŤTULO 16): cuando está activo, la columna Inicio estima
+    /// Modo «Al aire»: cuando está activo, la columna Inicio estima
     /// la hora de arranque de cada tema según lo que va sonando/por sonar. Lógica
     /// pura: el motor solo informa cuándo cambia el tema en curso y cuánto le queda.
     /// </summary>
@@ -317,7 +317,7 @@ public class PlaylistService
 
     public void RecalculateTimes()
     {
-        // Modo «Al aire», contrato estricto (CAPĂŤTULO 25): la hora mostrada es la
+        // Modo «Al aire», contrato estricto: la hora mostrada es la
         // hora REAL de arranque, nunca una proyección hacia adelante. El circuito
         // (engine, STOP de MPV) ancla en _anchor al tema que suena y lo declara;
         // el tema anclado se calcula PARA ATRĂS desde ese ancla y los de abajo
@@ -348,7 +348,7 @@ public class PlaylistService
                     // Reproducción continua: tras un archivo faltante o un retardo
                     // manual la cadena entrante deja de estar alineada con el ancla
                     // del circuito, y estimarlo hacia adelante desde la hora
-                    // prometida falsearía toda la cola (CAPĂŤTULO 25).
+                    // prometida falsearía toda la cola.
                     Items[i].EstimatedStartTime = AnchorEnd - Items[i].Duration;
                     cursor = AnchorEnd;
                 }
@@ -421,7 +421,7 @@ public class PlaylistService
     }
 
     /// <summary>
-    /// Enriquece metadatos (CAPĂŤTULO 31) en un hilo de segundo
+    /// Enriquece metadatos en un hilo de segundo
     /// plano — nunca en el hilo de UI — y aplica por lotes en el Dispatcher.
     /// Cancela cualquier lectura de metadatos anterior.
     /// </summary>
@@ -459,7 +459,7 @@ public class PlaylistService
     }
 
     // Aplica al hilo de UI (nunca toca ObservableObject desde background — lección
-    // documentada de EntryKind, CAPĂŤTULO 29). El último lote recalcula tiempos una
+    // documentada de EntryKind). El último lote recalcula tiempos una
     // sola vez al final — antes disparaba la relectura por cada canción, con el
     // efecto visible de que el modo «Al Aire» hacía saltar filas solo.
     private void PostBatch(List<(PlaylistItem item, MediaItem meta)> batch,
@@ -484,10 +484,10 @@ public class PlaylistService
     }
 
     // -----------------------------------------------------------------------
-    // Ordenar, barajar, quitar duplicados y faltantes (CAPĂŤTULO 20)
+    // Ordenar, barajar, quitar duplicados y faltantes
     // -----------------------------------------------------------------------
 
-    /// <summary>Ordena por título sin alterar la posición de la fila al aire (plan, CAPĂŤTULO 20).</summary>
+    /// <summary>Ordena por título sin alterar la posición de la fila al aire.</summary>
     public void SortByTitle(PlaylistItem? onAir)
         => ReorderUpcoming(onAir, items => items.OrderBy(i => i.DisplayTitle, StringComparer.CurrentCultureIgnoreCase));
 
@@ -501,7 +501,7 @@ public class PlaylistService
         => ReorderUpcoming(onAir, items => items.OrderBy(i => i.Duration));
 
     /// <summary>
-    /// Baraja los que están en la cola, respetando la fila al aire (CAPĂŤTULO 20).
+    /// Baraja los que están en la cola, respetando la fila al aire.
     /// La fila al aire, las pausadas retomables y las filas especiales (bloques,
     /// entradas en vivo) permanecen en su lugar — barajarlas rompería su función.
     /// Devuelve la cantidad de filas movidas.
@@ -597,7 +597,7 @@ public class PlaylistService
         using (BeginBulk())
         {
             // Mover con Items.Move (no Sort): conserva la selección y emite un
-            // Move puntual en vez de un Reset (CAPĂŤTULO 16).
+            // Move puntual en vez de un Reset.
             for (int k = start; k < list.Count; k++)
             {
                 int cur = Items.IndexOf(list[k]);
@@ -607,7 +607,7 @@ public class PlaylistService
         return changed;
     }
 
-    /// <summary>Duplicados: misma ruta, o mismo archivo y misma duración (CAPĂŤTULO 20).</summary>
+    /// <summary>Duplicados: misma ruta, o mismo archivo y misma duración.</summary>
     public List<PlaylistItem> FindDuplicates(PlaylistItem? onAir)
     {
         var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
