@@ -20,7 +20,7 @@ public class StreamDestination
     /// </summary>
     public System.Guid Id { get; set; } = System.Guid.NewGuid();
     public string Name { get; set; } = "Destino";
-    /// <summary>RTMP, SRT, SRTL, UDP, HLS, ICECAST, SHOUTCAST o NDI (salida en red local para vMix/OBS, fase 68).</summary>
+    /// <summary>RTMP, SRT, SRTL, UDP, HLS, ICECAST, SHOUTCAST o NDI (salida en red local para vMix/OBS).</summary>
     public string Kind { get; set; } = "RTMP";
     public string Url { get; set; } = string.Empty;
     /// <summary>
@@ -43,7 +43,7 @@ public class StreamDestination
     /// es la que se pone en Key).</summary>
     public string AdminPassword { get; set; } = string.Empty;
 
-    /// <summary>Nombre que verá el receptor NDI (solo Kind = NDI, fase 68). Por defecto
+    /// <summary>Nombre que verá el receptor NDI (solo Kind = NDI). Por defecto
     /// «ZENVATEC (Programa)», el que indicas en vMix/OBS.</summary>
     public string NdiName { get; set; } = DefaultNdiName;
 
@@ -54,13 +54,13 @@ public class StreamDestination
     /// <summary>SRT: puerto de ORIGEN (local). Con Caller + Rendezvous el destino Host/Puerto
     /// es un punto de encuentro y los dos lados usan el mismo puerto.</summary>
     public int SourcePort { get; set; }
-    /// <summary>Mono en vez de estéreo (destinos de voz: Icecast, SHOUTcast, UDP), fase 67.</summary>
+    /// <summary>Mono en vez de estéreo (destinos de voz: Icecast, SHOUTcast, UDP).</summary>
     public bool Mono { get; set; }
     /// <summary>SHOUTcast: ¿listar el stream en el directorio público (YP)? El Icecast lo pone
     /// el propio servidor.</summary>
     public bool Public { get; set; }
 
-    /// <summary>Icecast/SHOUTcast: manda el título en Latin-1 en vez de UTF-8 (fase 67).</summary>
+    /// <summary>Icecast/SHOUTcast: manda el título en Latin-1 en vez de UTF-8.</summary>
     public bool MetadataLatin1 { get; set; }
 
     /// <summary>

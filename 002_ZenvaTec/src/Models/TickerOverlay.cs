@@ -4,7 +4,7 @@ namespace ZenvaTec.Models;
 /// Marquesina/ticker texto deslizante como overlay sobre el vídeo.
 /// Se muestra como capa gráfica WPF encima de la proyección; no toca el audio
 /// ni la reproducción.
-/// Para show de grafismos (fase 2): overlays tipo ticker con texto.
+/// Para show de grafismos: overlays tipo ticker con texto.
 /// </summary>
 public class TickerOverlay : ScreenGraphic
 {

@@ -89,7 +89,7 @@ public sealed class TemplateElement
     public double CornerRadius { get; set; }
     public string Stroke { get; set; } = string.Empty;     // Color del contorno (en vMix se pinta como borde de la celda)
     public double StrokeWidth { get; set; }
-    public double Skew { get; set; }                       // Grados de inclinación horizontal (cuña, fase 136)
+    public double Skew { get; set; }                       // Grados de inclinación horizontal (cuña)
     public string ImagePath { get; set; } = string.Empty;  // Ruta de la imagen si es fija
     /// <summary>
     /// Takes the image from a field's value when the title is played. ImagePath covers the fixed

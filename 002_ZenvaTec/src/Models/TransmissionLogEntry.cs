@@ -3,7 +3,7 @@ using System;
 namespace ZenvaTec.Models;
 
 /// <summary>
-/// Registro de cada elemento emitido (fase 30): hora, nombre, duración real y estado.
+/// Registro de cada elemento emitido: hora, nombre, duración real y estado.
 /// Guardado en data/transmission_log.json en training/fm.
 /// </summary>
 public class TransmissionLogEntry
@@ -62,15 +62,15 @@ public class TransmissionLogEntry
         _ => Status
     };
 
-    /// <summary>Cliente asignado al spot (fase 72/73), o vacío (cortintas, canciones).</summary>
+    /// <summary>Cliente asignado al spot, o vacío (cortintas, canciones).</summary>
     public string Client { get; set; } = string.Empty;
 
-    /// <summary>SpotCode asignado al spot (fase 85/86), o vacío (cortintas, canciones).</summary>
+    /// <summary>SpotCode asignado al spot, o vacío (cortintas, canciones).</summary>
     public string SpotCode { get; set; } = string.Empty;
 
     /// <summary>Cierra la entrada: mide cuánto duró de verdad y decide el estado. Si el
     /// elemento no llegó a empezar se marca Error (registro antiguo sin sonido). Si terminó
-    /// antes de tiempo es «Interrupted» (estilo OXITIME, fase 30).</summary>
+    /// antes de tiempo es «Interrupted» (estilo OXITIME).</summary>
     public void Finish(DateTime end, double nominalSeconds, bool failed = false)
     {
         // A failed item always logs 0 s. Otherwise the elapsed time is clamped at 0 if end

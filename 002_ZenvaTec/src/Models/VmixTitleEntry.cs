@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace ZenvaTec.Models;
 
 /// <summary>
-/// Plantilla .gtzip importada de vMix GT (fase 33). Funciona como un lower-third:
+/// Plantilla .gtzip importada de vMix GT. Funciona como un lower-third:
 /// el motor WPF renderiza el SVG con los campos sustituidos y la superpone a la
 /// salida durante show_duration; el audio de la transmisión sigue intacto.
 /// La biblioteca se guarda en data/vmix_titles.json en training/fm.
