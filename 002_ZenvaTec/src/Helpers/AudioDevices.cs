@@ -6,7 +6,7 @@ namespace ZenvaTec.Helpers;
 /// Resolución única de la salida de audio elegida. El dispositivo "predeterminado" viaja
 /// como el literal "default", pero NAudio lo rechaza al abrirlo
 /// («No device for 'default' role») y libVLC también prefiere su propio ident, así que
-/// cada motor lo llamaba con nombres distintos. Todo pasa por aquí (fase 102).
+/// cada motor lo llamaba con nombres distintos. Todo pasa por aquí.
 /// </summary>
 public static class AudioDevices
 {

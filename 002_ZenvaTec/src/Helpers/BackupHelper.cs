@@ -6,7 +6,7 @@ using System.Linq;
 namespace ZenvaTec.Helpers;
 
 /// <summary>
-/// Fase 52: empaqueta el código fuente del proyecto (.cs, .xaml, .csproj, .sln)
+/// Empaqueta el código fuente del proyecto (.cs, .xaml, .csproj, .sln)
 ///  en un ZIP con fecha dentro de la carpeta backups/ del propio proyecto.
 ///  No comprime bin/, obj/ ni otros binarios.
 /// </summary>
