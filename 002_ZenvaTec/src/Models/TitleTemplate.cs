@@ -18,7 +18,7 @@ public sealed class TitleTemplate
     public string Category { get; set; } = "Zócalos";     // Bugs/fondos/Zócalos/Crawl/PieFoto/Ganador
 
     // Modelo dual de plantilla = recrea un .gtzip de vMix a partir de los componentes de su
-    // entorno gráfico (contratos 127-130). Si la plantilla trae Elementos, el motor escribe
+    // entorno gráfico. Si la plantilla trae Elementos, el motor escribe
     // esos elementos directamente; la tabla Campo→Elemento de abajo manda solo en las
     // plantillas antiguas. Así editar un valor es cambiar el texto de UN elemento, sin
     // adivinar de qué objeto del SVG viene. Sin campos la plantilla no saca caja de edición.
