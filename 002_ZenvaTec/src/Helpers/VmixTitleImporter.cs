@@ -59,8 +59,8 @@ public static class VmixTitleImporter
     {
         // True when the source is a single file. The root is then that file's folder, and only
         // that file plus the resource files beside it are taken, without subfolders.
-        bool fromZip = File.Exists(source);
-        string root = fromZip
+        bool singleFile = File.Exists(source);
+        string root = singleFile
             ? Path.GetDirectoryName(Path.GetFullPath(source))!
             : Path.GetFullPath(source).TrimEnd(Path.DirectorySeparatorChar);
 
@@ -70,7 +70,7 @@ public static class VmixTitleImporter
         var report = new VmixImportReport { Destination = destination };
         var xamlFiles = new List<string>();
 
-        if (!fromZip)
+        if (!singleFile)
         {
             // Takes every file with a listed extension, resources included, not only .xaml.
             xamlFiles = Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories)
@@ -131,7 +131,7 @@ public static class VmixTitleImporter
                 if (note != null)
                     report.Warnings.Add((rel, note));
 
-                report.Imported.Add(Entry(xaml, vmixFolder, folderName, fromZip, info));
+                report.Imported.Add(Entry(xaml, vmixFolder, folderName, singleFile, info));
             }
             catch (VmixXamlException ex)
             {
