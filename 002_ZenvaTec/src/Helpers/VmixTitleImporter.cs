@@ -68,22 +68,22 @@ public static class VmixTitleImporter
         string destination = Path.Combine(vmixFolder, folderName);
 
         var report = new VmixImportReport { Destination = destination };
-        var xamlFiles = new List<string>();
+        var files = new List<string>();
 
         if (!singleFile)
         {
             // Takes every file with a listed extension, resources included, not only .xaml.
-            xamlFiles = Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories)
-                                 .Where(f => Copied.Contains(Path.GetExtension(f))).ToList();
+            files = Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories)
+                             .Where(f => Copied.Contains(Path.GetExtension(f))).ToList();
         }
         else
         {
-            xamlFiles = Directory.EnumerateFiles(root)
+            files = Directory.EnumerateFiles(root)
                 .Where(f => IsResource(f) || PathEq(f, source)).ToList();
         }
 
         var copied = new List<string>();
-        foreach (string file in xamlFiles)
+        foreach (string file in files)
         {
             string relative = Path.GetRelativePath(root, file);
             string target = Path.Combine(destination, relative);
