@@ -21,7 +21,7 @@ public static class TemplateThumbnails
         // thumbnail. Edits to the template itself keep the same Id and the same key. Clear drops
         // every entry.
         var key = $"{t.Id}|{theme.Primary}|{theme.Secondary}|{theme.Accent}|{theme.Text}|{theme.LogoPath}|{theme.FontFamily}";
-        if (Cache.TryGetValue(key, out var lit)) return lit;
+        if (Cache.TryGetValue(key, out var cached)) return cached;
 
         // Only XAML titles use a ready-made picture file. When it is missing or unreadable they
         // fall back to rendering, like layout templates.
