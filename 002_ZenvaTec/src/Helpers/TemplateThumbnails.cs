@@ -44,7 +44,7 @@ public static class TemplateThumbnails
     {
         // Rendered with null values, so text shows field defaults or the live clock. The Viewbox
         // then scales 1920×1080 down by 6 to 320×180.
-        var inner = new Border { Width = 1920, Height = 1080, Background = Backdrop, Child = TemplateRenderer.Build(t, null, theme, extra) };
+        var inner = new Border { Width = TemplateRenderer.Width, Height = TemplateRenderer.Height, Background = Backdrop, Child = TemplateRenderer.Build(t, null, theme, extra) };
         var view = new Viewbox { Child = inner, Width = Width, Height = Height, Stretch = Stretch.Uniform };
         // The tree is never placed in a window, so layout must be forced here. Without it,
         // RenderTargetBitmap would draw nothing.

@@ -200,8 +200,8 @@ public static class VmixTitleImporter
         try { VmixTitle.ShowFinal(element, info); }
         catch (Exception) { }
         var host = VmixTitle.Host(element);
-        host.Measure(new Size(1920, 1080));
-        host.Arrange(new Rect(0, 0, 1920, 1080));
+        host.Measure(new Size(TemplateRenderer.Width, TemplateRenderer.Height));
+        host.Arrange(new Rect(0, 0, TemplateRenderer.Width, TemplateRenderer.Height));
         host.UpdateLayout();
 
         const int w = 192, h = 108;
