@@ -36,8 +36,7 @@ public class VmixService
             // Only a success status counts. Timeouts (three seconds) and connection errors end in
             // the catch.
             var response = await _http.GetAsync(BaseUrl);
-            var ok = response.IsSuccessStatusCode;
-            return ok;
+            return response.IsSuccessStatusCode;
         }
         catch (Exception ex)
         {
