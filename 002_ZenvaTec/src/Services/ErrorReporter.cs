@@ -98,9 +98,9 @@ public sealed class ErrorReporter : IDisposable
         bool video = text.Contains(VideoMarker) ||
                      text.Contains("decodificador de video trabado") ||
                      (text.StartsWith("Entrada «", StringComparison.Ordinal) && error);
-        bool stream = text.StartsWith(EncoderPrefix, StringComparison.Ordinal) ||
-                      text.StartsWith(StreamPrefix, StringComparison.Ordinal) ||
-                      text.Contains(EncoderMarker) || text.Contains(ClockMarker);
+        bool stream = text.StartsWith(StreamingPrefix, StringComparison.Ordinal) ||
+                      text.StartsWith(ShoutcastPrefix, StringComparison.Ordinal) ||
+                      text.Contains(EncoderMarker) || text.Contains(EncoderStartMarker);
         bool download = text.StartsWith(YouTubePrefix, StringComparison.Ordinal) &&
                         (text.Contains("descarga", StringComparison.Ordinal) ||
                          text.Contains(FailureMarker, StringComparison.Ordinal));
@@ -193,10 +193,10 @@ public sealed class ErrorReporter : IDisposable
 
     const string VideoMarker = "vigía de la imagen";
     const string FailureMarker = "no se pudo";
-    const string EncoderPrefix = "Streaming «";
-    const string StreamPrefix = "Shoutcast «";
+    const string StreamingPrefix = "Streaming «";
+    const string ShoutcastPrefix = "Shoutcast «";
     const string EncoderMarker = "el codificador se detuvo";
-    const string ClockMarker = "no se pudo iniciar el codificador";
+    const string EncoderStartMarker = "no se pudo iniciar el codificador";
     const string YouTubePrefix = "YouTube:";
     const string FatalPrefix = "Error fatal";
     const string UiPrefix = "Error de interfaz";
