@@ -155,7 +155,7 @@ public sealed class ErrorReporter : IDisposable
                 {
                     // A returned group adds its count to a fresh one with the same key; if the cap
                     // is full, it is dropped.
-                    if (_pending.TryGetValue(mask, out var añadido)) añadido.Count += item.Count;
+                    if (_pending.TryGetValue(mask, out var fresh)) fresh.Count += item.Count;
                     else if (_pending.Count < MaxGroups) _pending[mask] = item;
                 }
             }
