@@ -16,7 +16,7 @@ public sealed class AuxService
     /// Holds only the player definitions; each playlist's contents are backed up to a separate .m3u
     /// in the listas folder.
     /// </summary>
-    private const string File_ = "reproductores-aux.json";
+    private const string DefinitionsFile = "reproductores-aux.json";
     /// <summary>
     /// Tick reaches Save only on every tenth call, and that Save still skips the JSON write when
     /// nothing in the signature changed.
@@ -134,7 +134,7 @@ public sealed class AuxService
 
     public void Restore()
     {
-        foreach (var definition in _storage.LoadList<AuxDefinition>(File_, "reproductores AUX"))
+        foreach (var definition in _storage.LoadList<AuxDefinition>(DefinitionsFile, "reproductores AUX"))
         {
             // Attach runs before the load, so a player whose list fails to load stays in Players
             // with whatever was loaded.
@@ -196,7 +196,7 @@ public sealed class AuxService
         var signature = Signature();
         if (!force && signature == _signature) return;
         _signature = signature;
-        _storage.SaveObject(File_, Players.Select(p => p.Definition).ToList(), "reproductores AUX");
+        _storage.SaveObject(DefinitionsFile, Players.Select(p => p.Definition).ToList(), "reproductores AUX");
     }
 
     /// <summary>
