@@ -297,11 +297,11 @@ public sealed class LoudnessScanner : IDisposable
     private double SystemCpu()
     {
         if (!GetSystemTimes(out var idle, out var kernel, out var user)) return 0;
-        long all = (long)kernel.Value + (long)user.Value;   // kernel ya incluye el inactivo
+        long all = kernel.Value + user.Value;   // kernel ya incluye el inactivo
         var (prevIdle, prevAll) = _lastCpu;
         // The first call has no previous sample and returns 0.
         _lastCpu = (idle.Value, all);
-        long dAll = all - prevAll, dIdle = (long)idle.Value - prevIdle;
+        long dAll = all - prevAll, dIdle = idle.Value - prevIdle;
         // Kernel time already includes idle time, so busy time is all minus idle. For example,
         // dAll 1000 and dIdle 250 give 75 %.
         return prevAll == 0 || dAll <= 0 ? 0 : Math.Clamp(100.0 * (dAll - dIdle) / dAll, 0, 100);
