@@ -119,8 +119,8 @@ public sealed class LoudnessScanner : IDisposable
             // Detrás del frente no se revisa el disco: lo ya medido entero se da por bueno.
             if (i >= DiskCheckFirst && _cache.HasMeasure(job.Path))
             {
-                var probadaSana = _cache.Get(job.Path);
-                if (probadaSana != null && !probadaSana.Partial) continue;  // medida completa: nada que hacer
+                var cached = _cache.Get(job.Path);
+                if (cached != null && !cached.Partial) continue;  // medida completa: nada que hacer
             }
             if (FileKey.Of(job.Path) is not { } key) continue;   // no está en disco (se movió, se quitó)
             lock (_failed) if (_failed.TryGetValue(key.Text, out var notBefore) && notBefore.retryAt > DateTime.UtcNow) continue;
