@@ -222,9 +222,9 @@ namespace ZenvaTec.Services.Streaming
 
         static bool IsIcecastUrl(string url)
         {
-            var ok = Uri.TryCreate(url.Trim(), UriKind.Absolute, out var meta);
+            var ok = Uri.TryCreate(url.Trim(), UriKind.Absolute, out var uri);
             // The path must be longer than "/", because it is the mount point.
-            return ok && (meta!.Scheme is "http" or "https" or "icecast") && meta.AbsolutePath.Length > 1;
+            return ok && (uri!.Scheme is "http" or "https" or "icecast") && uri.AbsolutePath.Length > 1;
         }
 
         public static string DisplayAddress(StreamDestination d, string profileSlug) => d.Kind switch
