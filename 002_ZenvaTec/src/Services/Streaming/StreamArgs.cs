@@ -214,8 +214,7 @@ namespace ZenvaTec.Services.Streaming
                 return "falta la contraseña de la fuente";
             if (d.ShoutcastVersion == 2 && d.StreamId < 1)
                 return "el ID del stream debe ser 1 o más (1 si el servidor tiene uno solo)";
-            listenPort = d.AudioKbps;
-            if (listenPort is < 32 or > 320)
+            if (d.AudioKbps is < 32 or > 320)
                 return "la calidad debe estar entre 32 y 320 kbps";
             return null;
         }
