@@ -14,8 +14,7 @@ public static class TimeFormatter
     public static string FormatRemaining(TimeSpan ts)
     {
         // The minus sign is always added, even at zero: "-00:00".
-        string fmt = FormatDuration(ts);
-        return "-" + fmt;
+        return "-" + FormatDuration(ts);
     }
 
     public static string FormatClock(DateTime dt)
