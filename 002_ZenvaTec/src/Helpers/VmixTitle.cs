@@ -72,8 +72,7 @@ public static class VmixTitle
         // letterboxes other aspect ratios.
         if (Math.Abs(root.Width - TemplateRenderer.Width) > 0.5 || Math.Abs(root.Height - TemplateRenderer.Height) > 0.5)
         {
-            var vb = new Viewbox { Width = TemplateRenderer.Width, Height = TemplateRenderer.Height, Stretch = Stretch.Uniform, Child = root };
-            placed = vb;
+            placed = new Viewbox { Width = TemplateRenderer.Width, Height = TemplateRenderer.Height, Stretch = Stretch.Uniform, Child = root };
         }
         Canvas.SetLeft(placed, 0);
         Canvas.SetTop(placed, 0);
