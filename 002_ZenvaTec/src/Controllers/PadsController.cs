@@ -101,7 +101,7 @@ public sealed class PadsController : Controller
     // ---- Las páginas ----------------------------------------------------
 
     /// <summary>
-    /// Una página nueva (ADR-031), si el plan lo permite.
+    /// Una página nueva, si el plan lo permite.
     /// </summary>
     public void AddPage()
     {
@@ -113,7 +113,7 @@ public sealed class PadsController : Controller
         Pads.AddPage();
     }
 
-    /// <summary>Le cambia el nombre a una página (ADR-031).</summary>
+    /// <summary>Le cambia el nombre a una página.</summary>
     public void RenamePage(int page)
     {
         // An out-of-range page index is ignored without a message.
@@ -145,7 +145,7 @@ public sealed class PadsController : Controller
         }
     }
 
-    /// <summary>Quita la página <paramref name="page"/> con sus botones (ADR-031) — con aire, no; vacía, sin preguntar.</summary>
+    /// <summary>Quita la página <paramref name="page"/> con sus botones — con aire, no; vacía, sin preguntar.</summary>
     public void RemovePage(int page)
     {
         if (page < 0 || page >= Pads.PageCount)

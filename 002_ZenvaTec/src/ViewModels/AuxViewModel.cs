@@ -7,7 +7,7 @@ using ZenvaTec.Models;
 
 namespace ZenvaTec.ViewModels;
 
-/// <summary>An auxiliary player's panel (plan.md, §4.9): its own name, playlist, level,
+/// <summary>An auxiliary player's panel: its own name, playlist, level,
 /// and ramp. There is one of these per live player — a sound board.</summary>
 public sealed class AuxViewModel : ViewModelBase
 {
@@ -62,7 +62,7 @@ public sealed class AuxViewModel : ViewModelBase
     public bool Ducking { get => Player.Definition.Ducking; set { Player.Definition.Ducking = value; Player.ApplyLevel(); Changed(); } }
     public bool IsMuted { get => Player.Definition.Muted; set { Player.Definition.Muted = value; Player.ApplyLevel(); Changed(); } }
 
-    /// <summary>Output CUE (plans/cue-output.md).</summary>
+    /// <summary>Output CUE.</summary>
     public bool IsCue
     {
         get => Player.Input.Cue;

@@ -9,7 +9,7 @@ namespace ZenvaTec.ViewModels;
 public sealed class CommunityRoomItem : ViewModelBase
 {
     /// <summary>The support room's code: a reserved room the server speaks for, shown as
-    /// a fixed "Soporte" entry at the top of the list (plans/chat-ui-v2.md, §A2).</summary>
+    /// a fixed "Soporte" entry at the top of the list.</summary>
     public const string SupportCode = "soporte";
 
     public CommunityRoomItem(string code, string name, string description, bool writable)
@@ -33,7 +33,7 @@ public sealed class CommunityRoomItem : ViewModelBase
     public string Description { get => _description; set => SetProperty(ref _description, value); }
 
     /// <summary>True when anyone may post here. A read-only room shows its messages and
-    /// no composer — that is the News room's whole point (plan.md, §4.14).</summary>
+    /// no composer — that is the News room's whole point.</summary>
     private bool _writable;
     public bool Writable { get => _writable; set => SetProperty(ref _writable, value); }
 
@@ -43,7 +43,7 @@ public sealed class CommunityRoomItem : ViewModelBase
     private int _unread;
 
     /// <summary>Messages newer than the last one read — the badge beside the room's name.
-    /// Shown as "99+" above 99 (plans/chat-ui-v2.md, §A1).</summary>
+    /// Shown as "99+" above 99.</summary>
     public int Unread
     {
         get => _unread;
@@ -64,7 +64,7 @@ public sealed class CommunityRoomItem : ViewModelBase
     public string UnreadText => _unread <= 99 ? _unread.ToString() : "99+";
 }
 
-/// <summary>One message as drawn: stable Id-keyed renderables (plans/chat-composer.md §5.3).</summary>
+/// <summary>One message as drawn: stable Id-keyed renderables.</summary>
 public sealed class CommunityMessageItem
 {
     public CommunityMessageItem(CommunityMessage message, bool inSupport)
@@ -75,7 +75,7 @@ public sealed class CommunityMessageItem
 
     public CommunityMessage Message { get; }
 
-    /// <summary>True in the support thread (plans/chat-ui-v2.md, §A3).</summary>
+    /// <summary>True in the support thread.</summary>
     public bool InSupport { get; }
 
     public long Id => Message.Id;
@@ -87,7 +87,7 @@ public sealed class CommunityMessageItem
     /// <summary>True for your own messages.</summary>
     public bool IsMine => Message.Mine;
 
-    /// <summary>A staff message is announced in red and stands apart (plan.md, §4.14).</summary>
+    /// <summary>A staff message is announced in red and stands apart.</summary>
     public bool IsStaff => Message.Author.Staff;
 
     public bool IsDeleted => Message.Deleted;

@@ -6,11 +6,11 @@ using ZenvaTec.Helpers;
 namespace ZenvaTec.ViewModels;
 
 /// <summary>
-/// One tile in the switcher grid (B-1). Wraps a session input, exposes what the
-/// tile renders (header, thumbnail, state), and — during B-2/B-3 — the
+/// One tile in the switcher grid. Wraps a session input, exposes what the
+/// tile renders (header, thumbnail, state), and the
 /// Warming/Program/Preview tags, per-input cue and attenuation controls.
 /// Shared by the grid items and the thumbnail strips for the Multiview
-/// combos (C-3).
+/// combos.
 /// </summary>
 public sealed class InputTileViewModel : ViewModelBase
 {
@@ -85,7 +85,7 @@ public sealed class InputTileViewModel : ViewModelBase
     public bool CanPowerOff => !IsAutomation;
     public string PowerActionText => IsEnabled ? "Apagar entrada" : "Encender entrada";
 
-    // ----- state flags (B-1) -----
+    // ----- state flags -----
 
     private bool _isProgram;
     /// <summary>ON AIR: this input is currently on PGM (red tag, full opacity).</summary>
@@ -118,7 +118,7 @@ public sealed class InputTileViewModel : ViewModelBase
         _ => IsAutomation || IsEnabled ? "Detenida" : "Apagada"
     };
 
-    // ----- audio (B-3) -----
+    // ----- audio -----
 
     public bool HasAudio => Input.HasAudio;
 
@@ -130,7 +130,7 @@ public sealed class InputTileViewModel : ViewModelBase
         set { Input.Definition.Muted = value; OnPropertyChanged(); }
     }
 
-    /// <summary>Clean-feed binding (D-1, LOT C): when on, the input's audio
+    /// <summary>Clean-feed binding: when on, the input's audio
     /// follows its cut/fade/T in/out on PGM instead of always sounding.</summary>
     public bool AudioFollowsVideo
     {
@@ -150,7 +150,7 @@ public sealed class InputTileViewModel : ViewModelBase
         }
     }
 
-    /// <summary>Attenuation in dB; 0 = unity, floor -60 dB acts as silence (D-19).
+    /// <summary>Attenuation in dB; 0 = unity, floor -60 dB acts as silence.
     /// Normalised to the 0.5 dB slider grid.</summary>
     public double GainDb
     {
@@ -182,7 +182,7 @@ public sealed class InputTileViewModel : ViewModelBase
     public static string FormatDb(double db) =>
         db <= MinGainDb ? "-∞" : db.ToString("+0.0;-0.0;0.0", CultureInfo.InvariantCulture);
 
-    // ----- level meter (C-1, LOT E) -----
+    // ----- level meter -----
 
     private readonly MeterBallistics _meter = new();
 
@@ -196,7 +196,7 @@ public sealed class InputTileViewModel : ViewModelBase
     /// <summary>Pulls and smooths the input's newest levels.</summary>
     public void UpdateMeter() => Meter = _meter.Update(Input.TakeLevels());
 
-    // ----- info bar: progress + time (C-2, LOT E) -----
+    // ----- info bar: progress + time -----
 
     public const double MinGainDb = -60, MaxGainDb = 10;
 
@@ -246,7 +246,7 @@ public sealed class InputTileViewModel : ViewModelBase
     public string Details => string.IsNullOrWhiteSpace(Input.Definition.Source)
         ? KindText : KindText + ": " + Input.Definition.Source;
 
-    /// <summary>Set virtual (LOT F): its tile exposes numbered shots
+    /// <summary>Set virtual: its tile exposes numbered shots
     /// (vMix's Recall 1…N) instead of one play/stop.</summary>
     public bool IsVirtualSet => Input is VirtualSetSource;
 
