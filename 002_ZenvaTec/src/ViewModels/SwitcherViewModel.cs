@@ -57,16 +57,16 @@ public sealed class SwitcherViewModel : ViewModelBase
 
         // El nivel, el diseño del video, las capas y la carátula de la automatización se guardan
         // en los ajustes y se aplican a su entrada al arrancar.
-        InputSource? garvolinEntry = _engine.Inputs.FirstOrDefault(i => i.Kind == InputKind.Automation);
-        if (garvolinEntry != null)
+        InputSource? automationInput = _engine.Inputs.FirstOrDefault(i => i.Kind == InputKind.Automation);
+        if (automationInput != null)
         {
             // Built-in inputs are not in the stored bank, so their settings are taken from the app
             // settings instead. A missing layout or layer list becomes empty.
-            garvolinEntry.Definition.GainDb = _settings.AutomationGainDb;
-            garvolinEntry.Definition.Layout = _settings.AutomationLayout ?? new InputLayout();
-            garvolinEntry.Definition.Layers = _settings.AutomationLayers?.ToList() ?? [];
-            garvolinEntry.Definition.ShowCover = _settings.AutomationShowCover;
-            garvolinEntry.Definition.CoverSize = _settings.AutomationCoverSize;
+            automationInput.Definition.GainDb = _settings.AutomationGainDb;
+            automationInput.Definition.Layout = _settings.AutomationLayout ?? new InputLayout();
+            automationInput.Definition.Layers = _settings.AutomationLayers?.ToList() ?? [];
+            automationInput.Definition.ShowCover = _settings.AutomationShowCover;
+            automationInput.Definition.CoverSize = _settings.AutomationCoverSize;
         }
 
         // This runs after the automation layers are restored from settings. Pruning earlier would
@@ -340,11 +340,11 @@ public sealed class SwitcherViewModel : ViewModelBase
     private void SaveLevels()
     {
         SaveInputs();
-        var garvolinEntry = _engine.Inputs.FirstOrDefault(i => i.Kind == InputKind.Automation);
+        var automationInput = _engine.Inputs.FirstOrDefault(i => i.Kind == InputKind.Automation);
         // The automation gain is kept only in settings. Settings are written again only when that
         // gain differs from the stored value.
-        if (garvolinEntry == null || _settings.AutomationGainDb == garvolinEntry.Definition.GainDb) return;
-        _settings.AutomationGainDb = garvolinEntry.Definition.GainDb;
+        if (automationInput == null || _settings.AutomationGainDb == automationInput.Definition.GainDb) return;
+        _settings.AutomationGainDb = automationInput.Definition.GainDb;
         _storage.SaveSettings(_settings);
     }
 
@@ -522,16 +522,16 @@ public sealed class SwitcherViewModel : ViewModelBase
         // This returns null when no tile is on Program.
         var program = ProgramTile?.Input;
         if (program == null) return null;
-        var layout = program.Definition;
+        var definition = program.Definition;
         // The cycle is Fit, Fill, Stretch, then back to Fit. Any other value starts over at Fit.
-        var next = layout.Layout.Fit switch
+        var next = definition.Layout.Fit switch
         {
             LayoutFit.Fit => LayoutFit.Fill,
             LayoutFit.Fill => LayoutFit.Stretch,
             _ => LayoutFit.Fit,
         };
         // Layout is replaced with a modified copy rather than edited in place.
-        layout.Layout = layout.Layout with { Fit = next };
+        definition.Layout = definition.Layout with { Fit = next };
         SaveInputs();
         return next switch
         {
@@ -544,8 +544,8 @@ public sealed class SwitcherViewModel : ViewModelBase
     /// <summary>Fija el modo de encaje de una entrada vía el clic derecho del Programa.</summary>
     public void SetFit(InputTileViewModel tile, LayoutFit fit)
     {
-        var layout = tile.Input.Definition;
-        layout.Layout = layout.Layout with { Fit = fit };
+        var definition = tile.Input.Definition;
+        definition.Layout = definition.Layout with { Fit = fit };
         SaveInputs();
     }
 
@@ -556,13 +556,13 @@ public sealed class SwitcherViewModel : ViewModelBase
         // cover settings are written to the settings instead.
         _storage.SaveInputs(_engine.Inputs.Where(i => !i.Kind.IsBuiltIn()).Select(i => i.Definition));
         // El diseño del video, las capas y la carátula de la automatización van en los ajustes.
-        var garvolin = _engine.Inputs.FirstOrDefault(i => i.Kind == InputKind.Automation);
-        if (garvolin != null)
+        var automationInput = _engine.Inputs.FirstOrDefault(i => i.Kind == InputKind.Automation);
+        if (automationInput != null)
         {
-            _settings.AutomationLayout = garvolin.Definition.Layout;
-            _settings.AutomationLayers = garvolin.Definition.Layers;
-            _settings.AutomationShowCover = garvolin.Definition.ShowCover;
-            _settings.AutomationCoverSize = garvolin.Definition.CoverSize;
+            _settings.AutomationLayout = automationInput.Definition.Layout;
+            _settings.AutomationLayers = automationInput.Definition.Layers;
+            _settings.AutomationShowCover = automationInput.Definition.ShowCover;
+            _settings.AutomationCoverSize = automationInput.Definition.CoverSize;
             _storage.SaveSettings(_settings);
         }
     }
