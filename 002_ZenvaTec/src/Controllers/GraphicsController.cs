@@ -190,17 +190,17 @@ public sealed class GraphicsController : Controller
         var settings = Vm.Settings;
         // The size is remembered only for graphic editors. Other windows opened here keep their
         // own size.
-        var saved = editor is IGraphicEditor;
+        var remembersSize = editor is IGraphicEditor;
         if (editor is IGraphicEditor && settings.GraphicEditorWidth > 0 && settings.GraphicEditorHeight > 0)
         {
             editor.Width = settings.GraphicEditorWidth;
             editor.Height = settings.GraphicEditorHeight;
         }
 
-        bool saved_ok = editor.ShowDialog() == true;
+        bool accepted = editor.ShowDialog() == true;
 
         // El tamaño se recuerda también cuando se cierra con Cancelar.
-        if (saved)
+        if (remembersSize)
         {
             // While maximized or minimized, Width and Height are not the normal size.
             // RestoreBounds gives the size the window returns to. Only positive sizes that differ
@@ -217,7 +217,7 @@ public sealed class GraphicsController : Controller
             }
         }
 
-        return saved_ok;
+        return accepted;
     }
 
     public void Delete(ScreenGraphic graphic)
