@@ -138,9 +138,9 @@ public sealed class TemplatesController : Controller
     {
         if (template.BuiltIn) return false;
         // Ids are compared ignoring case, as in the other template lookups.
-        var using_ = Graphics.TemplateGraphics.Count(g => string.Equals(g.TemplateId, template.Id, StringComparison.OrdinalIgnoreCase));
+        var usedBy = Graphics.TemplateGraphics.Count(g => string.Equals(g.TemplateId, template.Id, StringComparison.OrdinalIgnoreCase));
         var message = $"¿Borrar la plantilla «{template.Name}»?"
-            + (using_ > 0 ? $"\n\n{using_} gráfico(s) la usan: no podrán salir al aire hasta que los cambies a otra plantilla."
+            + (usedBy > 0 ? $"\n\n{usedBy} gráfico(s) la usan: no podrán salir al aire hasta que los cambies a otra plantilla."
                           : "");
         if (ThemedMessageBox.Show(owner, message, "Borrar plantilla",
                 MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
