@@ -727,8 +727,8 @@ namespace ZenvaTec.ViewModels
         {
             try
             {
-                bool isEmit = ev.Type == EventType.CommercialBlock;
-                await StartBreakAsync(commercialBreak, returnPoint, 0, isEmit);
+                bool commercial = ev.Type == EventType.CommercialBlock;
+                await StartBreakAsync(commercialBreak, returnPoint, 0, commercial);
             }
             catch (Exception ex)
             {

@@ -491,13 +491,13 @@ public partial class MainViewModel : ViewModelBase
     private bool UpdateLiveProgress()
     {
         if (!_liveOnAir || _currentItem is not { IsLiveInput: true }) return false;
-        var busy = DateTime.Now - _liveStartedAt;
-        var remain = _liveLength - busy;
+        var elapsed = DateTime.Now - _liveStartedAt;
+        var remain = _liveLength - elapsed;
         if (remain < TimeSpan.Zero) remain = TimeSpan.Zero;
-        ElapsedTime = ZenvaTec.Helpers.TimeFormatter.FormatDuration(busy);
+        ElapsedTime = ZenvaTec.Helpers.TimeFormatter.FormatDuration(elapsed);
         RemainingTime = "-" + ZenvaTec.Helpers.TimeFormatter.FormatDuration(remain);
         // Progress is capped at 100, and a zero length gives 0 instead of dividing by zero.
-        ProgressPercent = _liveLength.TotalMilliseconds > 0 ? Math.Min(100, busy.TotalMilliseconds / _liveLength.TotalMilliseconds * 100.0) : 0;
+        ProgressPercent = _liveLength.TotalMilliseconds > 0 ? Math.Min(100, elapsed.TotalMilliseconds / _liveLength.TotalMilliseconds * 100.0) : 0;
         return true;
     }
 
