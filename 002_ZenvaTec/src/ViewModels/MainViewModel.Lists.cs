@@ -514,7 +514,7 @@ public partial class MainViewModel : ViewModelBase
         if (endsAt <= DateTime.Now) endsAt = endsAt.AddDays(1);
 
         // Si ya había un punto de vuelta pendiente, se conserva.
-        point = _eventReturn?.Item1 ?? point ?? CaptureReturnPoint(ev.Name, ev.AfterEvent, ev.RewindSeconds, true);
+        point = _eventReturn?.Point ?? point ?? CaptureReturnPoint(ev.Name, ev.AfterEvent, ev.RewindSeconds, true);
         MarkInterrupted(point);
         _eventReturn = (point, endsAt, ev.Name);
         Logger.Info($"Evento «{ev.Name}» hasta las {returnAt:hh\\:mm}: después vuelve la playlist anterior");
@@ -524,11 +524,11 @@ public partial class MainViewModel : ViewModelBase
     private void CheckEventEnd()
     {
         if (_eventReturn is not { } pending) return;
-        if (DateTime.Now < pending.Item2) return;
+        if (DateTime.Now < pending.EndsAt) return;
         // During a break nothing is cleared, so the next call checks again.
         if (Commercial.IsInCommercialBreak) return;     // Con un corte al aire se espera a que termine.
         _eventReturn = null;
-        _ = EndTimedEventAsync(pending.Item1, pending.Item3);
+        _ = EndTimedEventAsync(pending.Point, pending.Name);
     }
 
     private async Task EndTimedEventAsync(BreakReturnPoint point, string name)

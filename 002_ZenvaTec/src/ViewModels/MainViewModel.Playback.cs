@@ -245,8 +245,8 @@ public partial class MainViewModel : ViewModelBase
         // encima de la canción actual.
         var incoming = PredictNext();
         if (incoming is { } next)
-            Add(next.Item1, next.Item3,
-                ReferenceEquals(next.Item2, Xf.Spot) ? LoudKind.Spot : KindOf(null, next.Item1));
+            Add(next.Path, next.Duration,
+                ReferenceEquals(next.Profile, Xf.Spot) ? LoudKind.Spot : KindOf(null, next.Path));
         else if (!Commercial.IsInCommercialBreak && _currentItem != null)
         {
             // Sin transición en curso, lo siguiente según el modo va primero para que

@@ -43,7 +43,7 @@ public partial class MainViewModel : ViewModelBase
     private DateTime _liveStartedAt;
     private TimeSpan _liveLength;
     private bool _liveOnAir;
-    private (BreakReturnPoint, DateTime, string)? _eventReturn;
+    private (BreakReturnPoint Point, DateTime EndsAt, string Name)? _eventReturn;
     private const int PlanNextCount = 20;
     private LoudnessCache? _loudCache;
     private LoudnessScanner? _loudScanner;
