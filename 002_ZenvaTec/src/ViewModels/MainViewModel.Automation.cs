@@ -452,7 +452,7 @@ namespace ZenvaTec.ViewModels
             }
             // Five failures in a row outside a break switch to emergency handling instead of
             // skipping on.
-            if (_consecutiveFailures >= 5 && !Commercial.IsInCommercialBreak)
+            if (_consecutiveFailures >= MaxConsecutiveFailures && !Commercial.IsInCommercialBreak)
             {
                 EnterMediaFailure();
                 return;
