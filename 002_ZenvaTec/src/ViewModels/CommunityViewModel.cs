@@ -123,7 +123,7 @@ namespace ZenvaTec.ViewModels
             set { if (SetProperty(ref _draft, value ?? "")) OnPropertyChanged(nameof(Counter)); }
         }
 
-        public string Counter => $"{_draft.Length} / {1000}";
+        public string Counter => $"{_draft.Length} / {CommunityService.MaxText}";
 
         public bool Sending
         {
