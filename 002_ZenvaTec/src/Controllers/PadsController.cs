@@ -135,12 +135,12 @@ public sealed class PadsController : Controller
                 return;
             }
             // Length counts UTF-16 chars: 20 is accepted, 21 asks again.
-            if (dialog.Value.Length <= 20)
+            if (dialog.Value.Length <= PadsViewModel.MaxPageNameLength)
             {
                 Pads.RenamePage(page, dialog.Value);
                 return;
             }
-            Info($"Usa un nombre más corto (hasta {20} letras): se ve en una pestaña chica.", "ZenvaTec");
+            Info($"Usa un nombre más corto (hasta {PadsViewModel.MaxPageNameLength} letras): se ve en una pestaña chica.", "ZenvaTec");
             name = dialog.Value;
         }
     }
