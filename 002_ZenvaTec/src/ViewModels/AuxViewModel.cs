@@ -78,7 +78,7 @@ public sealed class AuxViewModel : ViewModelBase
         {
             // Snapped to half decibels and clamped to -60..+10, for example 3.3 becomes 3.5 and
             // -70 becomes -60. An unchanged value skips the save.
-            value = Math.Clamp(Math.Round(value * 2) / 2, -60, 10);
+            value = Math.Clamp(Math.Round(value * 2) / 2, InputTileViewModel.MinGainDb, InputTileViewModel.MaxGainDb);
             if (Player.Definition.GainDb == value) return;
             Player.Definition.GainDb = value;
             Player.ApplyLevel();

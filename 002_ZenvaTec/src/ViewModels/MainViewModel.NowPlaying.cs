@@ -765,7 +765,7 @@ namespace ZenvaTec.ViewModels
             {
                 // Rounds to half-dB steps within -60..+10, so 3.26 becomes 3.5 and -75 becomes
                 // -60.
-                value = Math.Clamp(Math.Round(value * 2) / 2, -60, 10);
+                value = Math.Clamp(Math.Round(value * 2) / 2, InputTileViewModel.MinGainDb, InputTileViewModel.MaxGainDb);
                 if (Settings.MasterGainDb == value) return;
                 Settings.MasterGainDb = value;
                 ApplyMasterGain();
@@ -802,7 +802,7 @@ namespace ZenvaTec.ViewModels
         }
 
         private void ApplyMasterGain()
-            => Engine.Audio.MasterGain = MasterGainDb <= -60
+            => Engine.Audio.MasterGain = MasterGainDb <= InputTileViewModel.MinGainDb
                 ? 0f : (float)Math.Pow(10, MasterGainDb / 20.0);
 
         public MeterReading Vu
