@@ -741,8 +741,7 @@ namespace ZenvaTec.ViewModels
         {
             get
             {
-                var total = Playlist.GetTotalDuration();
-                return TimeFormatter.FormatDuration(total);
+                return TimeFormatter.FormatDuration(Playlist.GetTotalDuration());
             }
         }
 

@@ -243,8 +243,7 @@ public partial class MainViewModel : ViewModelBase
 
         // Arriba de todo va lo que ya viene entrando: lo que la transición pone a sonar
         // encima de la canción actual.
-        var incoming = PredictNext();
-        if (incoming is { } next)
+        if (PredictNext() is { } next)
             Add(next.Path, next.Duration,
                 ReferenceEquals(next.Profile, Xf.Spot) ? LoudKind.Spot : KindOf(null, next.Path));
         else if (!Commercial.IsInCommercialBreak && _currentItem != null)

@@ -404,8 +404,7 @@ public partial class MainViewModel : ViewModelBase
         var outProf = OutgoingProfile();
         if (outProf != null && (outProf.TrimSilence || (outProf.Enabled && outProf.MixByLevel)))
             Edges.Prefetch(OutgoingPath()!);
-        var pred = PredictNext();
-        if (pred is { } p && p.Profile.TrimSilence)
+        if (PredictNext() is { } p && p.Profile.TrimSilence)
             Edges.Prefetch(p.Path);
         // El vigilante de cruce: mira la posición del reproductor cada 100 ms
         if (_xfTimer == null)
