@@ -219,7 +219,7 @@ public partial class MainViewModel : ViewModelBase
         var oldDoc = Lists.OnAir;
         bool soundingOld = IsSounding(oldDoc);
         // Items marked Next in the old list go back to InQueue before the switch.
-        foreach (var done in oldDoc.Items.Where(i => i.Status == PlaylistItemStatus.Next)) done.Status = PlaylistItemStatus.InQueue;
+        foreach (var marked in oldDoc.Items.Where(i => i.Status == PlaylistItemStatus.Next)) marked.Status = PlaylistItemStatus.InQueue;
         Lists.SetOnAir(doc);
         _listStart = start ?? doc.Items.FirstOrDefault();
 
