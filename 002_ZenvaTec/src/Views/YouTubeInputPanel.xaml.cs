@@ -68,7 +68,7 @@ public partial class YouTubeInputPanel : UserControl
     public bool Loop => ChkYtLoop.IsChecked == true;
     public bool Busy => _work != null;
 
-    /// <summary>Downloading a video from YouTube is a Pro feature (plan.md, §D). The
+    /// <summary>Downloading a video from YouTube is a Pro feature. The
     /// choice falls back to streaming when this says no.</summary>
     public Func<bool>? AllowDownload { get; set; }
 
@@ -181,7 +181,7 @@ public partial class YouTubeInputPanel : UserControl
         RdoDownload.IsEnabled = !info.IsLive;
         if (info.IsLive) RdoStream.IsChecked = true;
 
-        // The live stream belongs to a channel: offer to follow it live (plan §4.9).
+        // The live stream belongs to a channel: offer to follow it live.
         ChkFollow.Visibility = info.IsLive && info.ChannelLiveUrl != null ? Visibility.Visible : Visibility.Collapsed;
         // Following is on only when the pasted link was already the channel's live link.
         ChkFollow.IsChecked = _detectedFor != null && YouTubeLink.IsChannelLive(_detectedFor);
@@ -199,7 +199,7 @@ public partial class YouTubeInputPanel : UserControl
     {
         if (FolderRow == null) return;   // during InitializeComponent
 
-        // Downloading is Pro (plan, §D).
+        // Downloading is Pro.
         if (sender == RdoDownload && RdoDownload.IsChecked == true && AllowDownload?.Invoke() == false)
         {
             RdoStream.IsChecked = true;
