@@ -137,7 +137,7 @@ public sealed class GraphicStage : Border
         foreach (var l in _thinLines) l.StrokeThickness = unit;
         _frame.StrokeThickness = 2 * unit;
         // The handles are 11 screen pixels square.
-        foreach (var h in _handles) { ((FrameworkElement)h).Width = ((FrameworkElement)h).Height = 11 * unit; h.StrokeThickness = unit; }
+        foreach (var h in _handles) { h.Width = h.Height = 11 * unit; h.StrokeThickness = unit; }
         PlaceSelection();
     }
 
@@ -176,7 +176,7 @@ public sealed class GraphicStage : Border
         // at least one unit, so a degenerate box still draws
         _frame.Width = Math.Max(1, _box.Width); _frame.Height = Math.Max(1, _box.Height);
         Canvas.SetLeft(_frame, _box.X); Canvas.SetTop(_frame, _box.Y);
-        double s = ((FrameworkElement)_handles[0]).Width / 2;  // the handle's centre, whatever the zoom
+        double s = _handles[0].Width / 2;  // the handle's centre, whatever the zoom
         for (int i = 0; i < 4; i++)
         {
             // Even indices are left corners and indices below 2 are top corners, giving the TL TR
