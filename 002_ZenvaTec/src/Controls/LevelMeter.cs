@@ -190,11 +190,11 @@ public sealed class LevelMeter : FrameworkElement
         {
             // This is the segment's upper end on the same 0–100 scale, compared with the
             // MeterScale colour bounds.
-            double db = (i + 1) * 100.0 / _count;
+            double upper = (i + 1) * 100.0 / _count;
             // Tone 2 is lit: at or below the level, or the held marker. Tone 1 is the trail up to
             // the peak. Tone 0 is unlit.
             int tone = i <= model.Item1 || i == model.Item3 ? 2 : i <= model.Item2 ? 1 : 0;
-            uint shade = (db <= MeterScale.GreenTop ? Green : db <= MeterScale.YellowTop ? Yellow : Red)[tone];
+            uint shade = (upper <= MeterScale.GreenTop ? Green : upper <= MeterScale.YellowTop ? Yellow : Red)[tone];
             int start = i * _step;
             if (vertical)
             {
