@@ -526,11 +526,11 @@ public sealed class TemplateDesignCanvas : Border
             var dur = new Duration(TimeSpan.FromMilliseconds(Math.Max(1, len)));
             var to = Math.Clamp(el.Opacity, 0, 1);   // where the element settles
             // A fresh RenderTransform per element, and no opacity mask left over from before.
-            var top = new TranslateTransform();
+            var slide = new TranslateTransform();
             var tf = new TransformGroup();
             if (el.Skew != 0)
                 tf.Children.Add(new SkewTransform(-el.Skew, 0, el.W / 2, el.H / 2));
-            tf.Children.Add(top);
+            tf.Children.Add(slide);
             v.RenderTransform = tf;
             v.OpacityMask = null;
             switch (_t.AnimationIn)
@@ -544,14 +544,14 @@ public sealed class TemplateDesignCanvas : Border
                     break;
                 case "SlideUp":
                     Fade(v, to, begin, dur);
-                    top.Y = 80;
-                    top.BeginAnimation(TranslateTransform.YProperty,
+                    slide.Y = 80;
+                    slide.BeginAnimation(TranslateTransform.YProperty,
                         new DoubleAnimation(80, 0, dur) { BeginTime = begin, EasingFunction = ease });
                     break;
                 case "SlideLeft":
                     Fade(v, to, begin, dur);
-                    top.X = 160;
-                    top.BeginAnimation(TranslateTransform.XProperty,
+                    slide.X = 160;
+                    slide.BeginAnimation(TranslateTransform.XProperty,
                         new DoubleAnimation(160, 0, dur) { BeginTime = begin, EasingFunction = ease });
                     break;
                 case "Wipe":
