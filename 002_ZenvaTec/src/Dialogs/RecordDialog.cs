@@ -35,7 +35,7 @@ namespace ZenvaTec.Dialogs
             // Matches the saved format by Tag. An unknown format falls back to the first item.
             CboFormat.SelectedItem =
                 CboFormat.Items.Cast<ComboBoxItem>().FirstOrDefault(
-                    i => ((FrameworkElement)i).Tag as string == last.Format)
+                    i => i.Tag as string == last.Format)
                 ?? CboFormat.Items[0];
 
             TxtBitrate.Text = bitrate.ToString();
