@@ -61,8 +61,8 @@ namespace ZenvaTec.Dialogs
             bool manual = RbManual.IsChecked == true;
             TxtName.IsEnabled = manual;
 
-            bool audio = !RecordingOptions.IsAudioOnly(Format);
-            LblBitrate.Visibility = PnlBitrate.Visibility = audio ? Visibility.Visible : Visibility.Collapsed;
+            bool hasVideo = !RecordingOptions.IsAudioOnly(Format);
+            LblBitrate.Visibility = PnlBitrate.Visibility = hasVideo ? Visibility.Visible : Visibility.Collapsed;
 
             // The automatic name uses the time of this refresh.
             string name = manual ? RecordingOptions.Clean(TxtName.Text) : RecordingOptions.AutoName(DateTime.Now);
@@ -92,7 +92,7 @@ namespace ZenvaTec.Dialogs
         private void Ok_Click(object sender, RoutedEventArgs e)
         {
             bool manual = RbManual.IsChecked == true;
-            bool audio = !RecordingOptions.IsAudioOnly(Format);
+            bool hasVideo = !RecordingOptions.IsAudioOnly(Format);
             int bitrate = 0;
 
             // Checks run in order and only the first failure is shown. Bitrate is checked, 500 to
@@ -101,7 +101,7 @@ namespace ZenvaTec.Dialogs
                   Folder.Length == 0 || !Path.IsPathFullyQualified(Folder) ? "Elige una carpeta."
                 : !FolderGuard.Usable(Folder) ? "No se puede guardar en esa carpeta. Elige otra."
                 : manual && RecordingOptions.Clean(TxtName.Text).Length == 0 ? "Escribe un nombre."
-                : audio && (!int.TryParse(TxtBitrate.Text, out bitrate) || bitrate < 500 || bitrate > 50000)
+                : hasVideo && (!int.TryParse(TxtBitrate.Text, out bitrate) || bitrate < 500 || bitrate > 50000)
                     ? "Calidad: de 500 a 50000 kbps."
                 : "";
 
