@@ -125,7 +125,7 @@ public partial class StreamDestinationDialog : Window
 
     private void ShowFieldsFor(string kind)
     {
-        bool s = kind == "SHOUTCAST";
+        bool shoutcast = kind == "SHOUTCAST";
         Presets.Visibility = Show(kind == "RTMP");
         KeyPanel.Visibility = Show(kind is "RTMP" or "ICECAST" or "SHOUTCAST");
         KbpsPanel.Visibility = Show(kind is "ICECAST" or "SHOUTCAST");
@@ -134,11 +134,11 @@ public partial class StreamDestinationDialog : Window
         PortPanel.Visibility = Show(kind is "SRTL" or "HLS" or "SHOUTCAST");
         // SRTL and HLS hide the URL, so the port takes its column. SHOUTCAST shows both, so the
         // port moves beside the server.
-        Grid.SetColumn(PortPanel, s ? 1 : 0);
-        PortPanel.Margin = new Thickness(s ? 12 : 0, 0, 0, 0);
-        ShoutcastPanel.Visibility = Show(s);
-        V2Panel.Visibility = Show(s && Version == 2);
-        ChkLatin1.Visibility = Show(s && Version == 1);
+        Grid.SetColumn(PortPanel, shoutcast ? 1 : 0);
+        PortPanel.Margin = new Thickness(shoutcast ? 12 : 0, 0, 0, 0);
+        ShoutcastPanel.Visibility = Show(shoutcast);
+        V2Panel.Visibility = Show(shoutcast && Version == 2);
+        ChkLatin1.Visibility = Show(shoutcast && Version == 1);
 
         LblName.Text = kind is "ICECAST" or "SHOUTCAST" ? "Nombre de la radio" : "Nombre";
         LblUrl.Text = kind switch
@@ -148,7 +148,7 @@ public partial class StreamDestinationDialog : Window
             "SHOUTCAST" => "Servidor (nombre o IP, sin http://)",
             _ => "Dirección"
         };
-        LblPort.Text = s ? "Puerto" : "Puerto en esta PC";
+        LblPort.Text = shoutcast ? "Puerto" : "Puerto en esta PC";
         LblKey.Text = kind switch
         {
             "ICECAST" => "Contraseña de la fuente (source)",
