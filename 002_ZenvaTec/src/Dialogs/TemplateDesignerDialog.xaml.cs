@@ -474,14 +474,14 @@ public partial class TemplateDesignerDialog : Window
         List<TemplateElement> order = _work.Elements
             .Select((e, i) => (e, i)).OrderBy(x => x.e.Z).ThenBy(x => x.i)
             .Select(x => x.e).ToList();
-        var whereAmI = new HashSet<TemplateElement>(Stage.Selection);
+        var selected = new HashSet<TemplateElement>(Stage.Selection);
         if (up)
         {
             // This walks from the top down, so a run of selected pieces moves as one block. For
             // example, [A, S1, S2, B] becomes [A, S1, B, S2] and then [A, B, S1, S2]. A selected
             // piece already on top, or sitting under another selected piece, stays where it is.
             for (int i = order.Count - 2; i >= 0; i--)
-                if (whereAmI.Contains(order[i]) && !whereAmI.Contains(order[i + 1]))
+                if (selected.Contains(order[i]) && !selected.Contains(order[i + 1]))
                     (order[i], order[i + 1]) = (order[i + 1], order[i]);
         }
         else
@@ -489,7 +489,7 @@ public partial class TemplateDesignerDialog : Window
             // This is the mirror of the upward pass. It walks bottom up, so a selected piece at
             // the bottom or above another selected piece stays put.
             for (int i = 1; i < order.Count; i++)
-                if (whereAmI.Contains(order[i]) && !whereAmI.Contains(order[i - 1]))
+                if (selected.Contains(order[i]) && !selected.Contains(order[i - 1]))
                     (order[i], order[i - 1]) = (order[i - 1], order[i]);
         }
 
