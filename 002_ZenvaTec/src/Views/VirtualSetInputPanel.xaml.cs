@@ -69,9 +69,8 @@ public partial class VirtualSetInputPanel : UserControl
     {
         // Listing the sets and decoding thumbnails run on a worker thread. Only the finished list
         // is assigned on the UI thread.
-        var sets = await Task.Run(() =>
+        _sets = await Task.Run(() =>
             VirtualSetLibrary.List().Select(c => new SetItem(c, Thumb(c.Thumbnail))).ToList());
-        _sets = sets;
         SetList.ItemsSource = _sets;
         TxtEmpty.Visibility = _sets.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         // Folders match case-insensitively and ignore a trailing backslash, so "C:\Sets\A\"
