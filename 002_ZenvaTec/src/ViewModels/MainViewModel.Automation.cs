@@ -244,11 +244,11 @@ namespace ZenvaTec.ViewModels
             {
                 folders.RemoveAll(p => string.Equals(p.OldFolder, oldFolder, StringComparison.OrdinalIgnoreCase));
                 folders.Insert(0, new MovedFolder { OldFolder = oldFolder, NewFolder = newFolder });
-                // Entries past PlanNextCount are dropped from the end, so the oldest pair goes
-                // first.
-                if (folders.Count > PlanNextCount)
+                // Entries past MovedFileFinder.MaxLearned are dropped from the end, so the oldest
+                // pair goes first.
+                if (folders.Count > MovedFileFinder.MaxLearned)
                 {
-                    folders.RemoveRange(PlanNextCount, folders.Count - PlanNextCount);
+                    folders.RemoveRange(MovedFileFinder.MaxLearned, folders.Count - MovedFileFinder.MaxLearned);
                 }
                 Storage.SaveSettings(Settings);
             }
