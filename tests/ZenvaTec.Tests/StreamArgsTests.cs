@@ -16,6 +16,9 @@ public class StreamArgsTests
         Assert.EndsWith("-f mp3 \"icecast://source:clave%20secreta@127.0.0.1:8123/vivo\"", args);
         Assert.Null(StreamArgs.Problem(d));
         Assert.NotNull(StreamArgs.Problem(new StreamDestination { Kind = "ICECAST", Url = "http://127.0.0.1:8000/vivo" }));
+        var inAddress = new StreamDestination { Kind = "ICECAST", Url = "http://dj:p%40ss@127.0.0.1/vivo" };
+        Assert.Null(StreamArgs.Problem(inAddress));
+        Assert.Equal("icecast://dj:p%40ss@127.0.0.1:8000/vivo", StreamArgs.IcecastUrl(inAddress));
     }
 
     [Fact]

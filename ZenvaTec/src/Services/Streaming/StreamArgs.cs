@@ -149,7 +149,8 @@ namespace ZenvaTec.Services.Streaming
         /// The address for FFmpeg's Icecast output. An icecast:// address is used
         /// as typed, with <c>source:</c> and the percent-encoded key inserted only
         /// when it carries no credentials; an http(s) address keeps its user
-        /// (or <c>source</c>), its port (or 8000) and its mount point.
+        /// (or <c>source</c>), its password when the key is empty, its port (or 8000)
+        /// and its mount point.
         /// </summary>
         public static string IcecastUrl(StreamDestination d)
         {
@@ -158,9 +159,11 @@ namespace ZenvaTec.Services.Streaming
                 return u.Contains('@') ? u
                     : d.Key.Length > 0 ? u.Insert(10, "source:" + Uri.EscapeDataString(d.Key) + "@") : u;
             var p = new Uri(u);
-            string user = p.UserInfo.Length > 0 ? p.UserInfo.Split(':')[0] : "source";
+            string[] info = p.UserInfo.Split(':', 2);
+            string user = p.UserInfo.Length > 0 ? info[0] : "source";
+            string password = d.Key.Length > 0 || info.Length < 2 ? Uri.EscapeDataString(d.Key) : info[1];
             int port = p.IsDefaultPort ? 8000 : p.Port;
-            return $"icecast://{user}:{Uri.EscapeDataString(d.Key)}@{p.Host}:{port}{p.AbsolutePath}";
+            return $"icecast://{user}:{password}@{p.Host}:{port}{p.AbsolutePath}";
         }
 
         public static string RtmpUrl(StreamDestination d) =>
